@@ -1,0 +1,12 @@
+global using Application = System.Windows.Application;
+global using Button = System.Windows.Controls.Button;
+global using CheckBox = System.Windows.Controls.CheckBox;
+global using ComboBox = System.Windows.Controls.ComboBox;
+global using ContextMenu = System.Windows.Controls.ContextMenu;
+global using MenuItem = System.Windows.Controls.MenuItem;
+global using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
+global using Padding = System.Windows.Thickness;
+global using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+global using TextBox = System.Windows.Controls.TextBox;
+global using UserControl = System.Windows.Controls.UserControl;
+global using Window = System.Windows.Window;
