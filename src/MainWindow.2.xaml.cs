@@ -14,7 +14,6 @@ using System.Windows.Interop;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using welvatia.Helpers;
 
 namespace welvatia;
 

@@ -23,7 +23,6 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using DragEventArgs = System.Windows.DragEventArgs;
 using Path = System.IO.Path;
-using TextBox = System.Windows.Controls.TextBox;
 using WPFApp = System.Windows.Application;
 using WPFClipboard = System.Windows.Clipboard;
 using WPFFlowDocument = System.Windows.Documents.FlowDocument;

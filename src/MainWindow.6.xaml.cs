@@ -1,7 +1,4 @@
 using System;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 using System.IO;
 using System.Net.Http;
 using System.Net.WebSockets;

@@ -9,8 +9,6 @@ namespace welvatia;
 
 public partial class MainWindow
 {
-    private const int IndependentOutlineMaxCount = 10;
-    private const double FormatBaseFontSize = 15d;
 
     private DocumentTemplateItem? _currentDocumentTemplate;
     private bool _documentTemplatesLoadedFromApi;

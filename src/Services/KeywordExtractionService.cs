@@ -8,8 +8,10 @@ public sealed class KeywordExtractionService
 {
     private const string ClientId = "YOUR_CLIENT_ID";
     private const string ClientSecret = "YOUR_CLIENT_SECRET";
-    private const string TokenApi = "https://aip.baidubce.com/oauth/2.0/token";
-    private const string KeywordApi = "https://aip.baidubce.com/rpc/2.0/nlp/v1/txt_keywords_extraction";
+    private static readonly string KeywordApiBaseUrl =
+        (Environment.GetEnvironmentVariable("WELVATIA_KEYWORD_API_BASE_URL") ?? "https://aip.baidubce.com/").TrimEnd('/');
+    private static readonly string TokenApi = KeywordApiBaseUrl + "/oauth/2.0/token";
+    private static readonly string KeywordApi = KeywordApiBaseUrl + "/rpc/2.0/nlp/v1/txt_keywords_extraction";
     private static readonly HttpClient HttpClient = new();
     private static readonly TimeSpan TokenRefreshInterval = TimeSpan.FromDays(10);
 

@@ -1,0 +1,87 @@
+namespace welvatia.Services;
+
+/// <summary>
+/// Process-wide request credentials and settings shared by every service. Plain static state only:
+/// it is read from thread-pool threads and holds no UI.
+/// </summary>
+public static class ApiContext
+{
+    public const string AppId = "YOUR_APP_ID";
+
+    private static readonly object DfLock = new();
+    private static long _userId;
+    private static string _sid = string.Empty;
+    private static string _df = string.Empty;
+
+    public static string AppDisplayName => "welvatia";
+
+    /// <summary>
+    /// Backend root, from WELVATIA_API_BASE_URL; always ends with a slash.
+    /// </summary>
+    public static string BaseUrl { get; } = NormalizeBaseUrl(
+        Environment.GetEnvironmentVariable("WELVATIA_API_BASE_URL") ?? "http://localhost:5080/");
+
+    /// <summary>
+    /// Install channel, set once at startup by <see cref="AppChannelService"/>.
+    /// </summary>
+    public static string ChannelKey { get; internal set; } = "official";
+
+    public static long UserId => Interlocked.Read(ref _userId);
+
+    public static string Sid => Volatile.Read(ref _sid);
+
+    /// <summary>
+    /// Version sent with every request, without the "+commit" suffix of the informational version.
+    /// </summary>
+    public static string Version { get; } = ReadVersion();
+
+    /// <summary>
+    /// Device id: the session's MachineId, made once and saved.
+    /// </summary>
+    public static string Df
+    {
+        get
+        {
+            lock (DfLock)
+            {
+                if (_df.Length > 0)
+                {
+                    return _df;
+                }
+
+                var session = UserSession.Load();
+                if (string.IsNullOrWhiteSpace(session.MachineId))
+                {
+                    session.MachineId = Guid.NewGuid().ToString("N");
+                    try
+                    {
+                        session.Save();
+                    }
+                    catch
+                    {
+                        // An unsaved id still serves this run.
+                    }
+                }
+
+                _df = session.MachineId;
+                return _df;
+            }
+        }
+    }
+
+    public static void SetUserId(long userId) => Interlocked.Exchange(ref _userId, userId);
+
+    public static void SetSid(string sid) => Volatile.Write(ref _sid, sid ?? string.Empty);
+
+    private static string NormalizeBaseUrl(string url) => url.EndsWith('/') ? url : url + "/";
+
+    private static string ReadVersion()
+    {
+        var assembly = System.Reflection.Assembly.GetEntryAssembly() ?? typeof(ApiContext).Assembly;
+        var version = assembly
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .FirstOrDefault()?.InformationalVersion;
+        return version?.Split('+')[0] ?? assembly.GetName().Version?.ToString(3) ?? "1.0.1";
+    }
+}

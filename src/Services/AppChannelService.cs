@@ -1,0 +1,30 @@
+namespace welvatia.Services;
+
+/// <summary>
+/// Works out the install channel once at startup from a "channel.txt" file beside the program
+/// (first line, e.g. "official" or "huawei") and stores it in <see cref="ApiContext.ChannelKey"/>.
+/// </summary>
+public static class AppChannelService
+{
+    public static void Initialize()
+    {
+        try
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, "channel.txt");
+            if (!File.Exists(path))
+            {
+                return;
+            }
+
+            var channel = File.ReadLines(path).FirstOrDefault()?.Trim();
+            if (!string.IsNullOrEmpty(channel))
+            {
+                ApiContext.ChannelKey = channel;
+            }
+        }
+        catch
+        {
+            // Runs before the crash handlers exist, so a failure keeps the default channel.
+        }
+    }
+}
