@@ -189,7 +189,7 @@ namespace welvatia
                 // discarded, so their failures are not observed here.
                 _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
                 {
-                    _ = RequestVipStatusRefresh(showErrorOnFailure: true);
+                    RequestVipStatusRefresh(force: true);
                     _ = EnsureHuaweiGuestIsBound();
                 });
             }
@@ -201,7 +201,7 @@ namespace welvatia
             {
                 _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
                 {
-                    _ = RequestVipStatusRefresh(showErrorOnFailure: true);
+                    RequestVipStatusRefresh(force: true);
                 });
             }
 

@@ -759,9 +759,14 @@ namespace welvatia
             }
             if (section == "Info")
             {
-                RefreshVipStatusAsync(showErrorDialog: false);
+                RefreshVipStatusAsync(showErrors: false);
             }
         }
+
+        /// <summary>
+        /// Least time between two VIP refreshes that are not forced.
+        /// </summary>
+        private static readonly TimeSpan VipStatusRefreshInterval = TimeSpan.FromMinutes(5);
 
         /// <summary>
         /// The timestamp is set before the request starts, so a failed refresh still waits a full
@@ -780,7 +785,7 @@ namespace welvatia
             }
 
             _lastVipStatusRefreshUtc = DateTime.UtcNow;
-            _ = RefreshVipStatusAsync(showErrorDialog: false);
+            _ = RefreshVipStatusAsync(showErrors: false);
         }
     }
 }

@@ -1,0 +1,33 @@
+namespace welvatia.Services;
+
+/// <summary>
+/// Server-side feature flags ("gray control"), fetched in the background at startup.
+/// </summary>
+public static class GrayControlService
+{
+    private sealed record GrayFlags(Dictionary<string, bool>? Flags);
+
+    /// <summary>
+    /// The flags of the last successful refresh; nothing reads them yet.
+    /// </summary>
+    private static IReadOnlyDictionary<string, bool> Flags { get; set; } = new Dictionary<string, bool>();
+
+    /// <summary>
+    /// Never throws: the caller discards the task, so every error is swallowed.
+    /// </summary>
+    public static async Task RefreshAsync()
+    {
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var data = await ApiClient.PostAsync<GrayFlags>("api/app/gray", null, timeout.Token);
+            if (data?.Flags != null)
+            {
+                Flags = data.Flags;
+            }
+        }
+        catch
+        {
+        }
+    }
+}

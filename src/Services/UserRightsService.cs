@@ -1,0 +1,58 @@
+using welvatia.Models;
+
+namespace welvatia.Services;
+
+/// <summary>
+/// VIP state of the current user: "1" is VIP; a blank value means unknown, and callers keep what
+/// they had. VipEndTime reads "yyyy-MM-dd HH:mm:ss".
+/// </summary>
+public sealed record UserRightStatusResult(string VipStatus, string VipEndTime);
+
+public sealed record UserRightResult(int TotalPoints, int MonthPoints, int OilPoints);
+
+/// <summary>
+/// The "list" wrapper of list replies.
+/// </summary>
+internal sealed record ApiList<T>(IReadOnlyList<T>? List);
+
+/// <summary>
+/// Read-only queries of the current user's rights (VIP state, points, records, orders). It saves
+/// nothing and touches no UI; the short timeout matters because one caller blocks the UI thread.
+/// </summary>
+public sealed class UserRightsService
+{
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
+
+    public async Task<UserRightStatusResult> RefreshUserRightStatusAsync()
+    {
+        using var timeout = new CancellationTokenSource(RequestTimeout);
+        var data = await ApiClient.PostAsync("api/user/rights/status", null, timeout.Token);
+        return new UserRightStatusResult(ApiClient.ReadString(data, "vipStatus"), ApiClient.ReadString(data, "vipEndTime"));
+    }
+
+    public async Task<UserRightResult> GetUserRightAsync()
+    {
+        using var timeout = new CancellationTokenSource(RequestTimeout);
+        var data = await ApiClient.PostAsync("api/user/rights/points", null, timeout.Token);
+        return new UserRightResult(
+            ApiClient.ReadInt(data, "totalPoints"),
+            ApiClient.ReadInt(data, "monthPoints"),
+            ApiClient.ReadInt(data, "oilPoints"));
+    }
+
+    /// <summary>
+    /// Points records of <paramref name="type"/> "add" or "expend".
+    /// </summary>
+    public Task<IReadOnlyList<UserRightRecordItem>> GetUserRightRecordsAsync(string type) =>
+        ReadListAsync<UserRightRecordItem>("api/user/rights/records", new { type });
+
+    public Task<IReadOnlyList<ConsumptionRecordItem>> GetConsumptionRecordsAsync() =>
+        ReadListAsync<ConsumptionRecordItem>("api/user/orders", null);
+
+    private static async Task<IReadOnlyList<T>> ReadListAsync<T>(string path, object? body)
+    {
+        using var timeout = new CancellationTokenSource(RequestTimeout);
+        var data = await ApiClient.PostAsync<ApiList<T>>(path, body, timeout.Token);
+        return data?.List ?? [];
+    }
+}
