@@ -418,18 +418,18 @@ namespace welvatia
             }
 
             // Exact title matches (ignoring case) always win over partial matches; the substring
-            // search runs only when no exact match exists. Within either set, Standard templates
-            // come before other kinds, then the lowest Num wins. For example, a category "改写"
+            // search runs only when no exact match exists. Within either set, Step templates come
+            // before other kinds, then the lowest Num wins. For example, a category "改写"
             // matches no title exactly but would still find a template titled "公文改写".
             return _writingTemplates
                       .Where(template => string.Equals(template.Title, category, StringComparison.OrdinalIgnoreCase))
-                      .OrderBy(template => template.Kind == WritingTemplateKind.Standard ? 0 : 1)
+                      .OrderBy(template => template.Kind == WritingTemplateKind.Step ? 0 : 1)
                       .ThenBy(template => template.Num)
                       .FirstOrDefault()
                    ?? _writingTemplates
                       .Where(template => template.Title.Contains(category, StringComparison.OrdinalIgnoreCase) ||
                                          category.Contains(template.Title, StringComparison.OrdinalIgnoreCase))
-                      .OrderBy(template => template.Kind == WritingTemplateKind.Standard ? 0 : 1)
+                      .OrderBy(template => template.Kind == WritingTemplateKind.Step ? 0 : 1)
                       .ThenBy(template => template.Num)
                       .FirstOrDefault();
         }

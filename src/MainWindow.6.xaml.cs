@@ -233,7 +233,7 @@ namespace welvatia
             }
         }
 
-        private static bool IsUsableJsonFile(string path)
+        private static bool CanReadJsonFile(string path)
         {
             if (!File.Exists(path))
             {
