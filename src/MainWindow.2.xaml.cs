@@ -530,7 +530,46 @@ public partial class MainWindow
         IndependentWritingResultEditor.Document.Blocks.Add(paragraph);
     }
 
-    private void AddIndependentResultParagraphBreak()
+    /// <summary>
+    /// Renders one streamed piece of the article; line breaks arrive separately as
+    /// InsertGaokaoDivider. A piece that starts a line (the editor is empty or ends in the empty
+    /// paragraph a divider added) and begins with "#" becomes the article title, or a section
+    /// heading for "##" and "###", with the marker removed; the rest of that line then continues
+    /// in the heading paragraph. Every other piece is body text.
+    /// </summary>
+    private void AppendGaokaoElementInlines(string text)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            return;
+        }
+
+        var lastBlock = IndependentWritingResultEditor.Document.Blocks.LastBlock;
+        var atLineStart = lastBlock == null || lastBlock is Paragraph { Inlines.Count: 0 };
+        var lineText = text.TrimStart();
+        if (!atLineStart || !lineText.StartsWith('#'))
+        {
+            AppendIndependentWritingText(text);
+            return;
+        }
+
+        var level = lineText.TakeWhile(character => character == '#').Count();
+        var heading = lineText[level..].TrimStart();
+        if (level == 1)
+        {
+            AddIndependentResultTitle(heading);
+        }
+        else
+        {
+            AddIndependentResultHeading(heading);
+        }
+
+        ScrollRichTextBoxToEnd(IndependentWritingResultEditor, false);
+        UpdateIndependentWritingResultEmptyState();
+        UpdateIndependentWritingResultCount();
+    }
+
+    private void InsertGaokaoDivider()
     {
         var blocks = IndependentWritingResultEditor.Document.Blocks;
         blocks.Add(new Paragraph

@@ -474,6 +474,9 @@ namespace welvatia
 
         private void ResetGwWritingTemplateState()
         {
+            // No catalog template opens this page, so a template left from the wizard or the form
+            // must not lend its prompt id to StartWriting_OnClick.
+            _independentWritingTemplate = null;
             // The clear handler is called directly, with this window as sender.
             ClearWritingInput_OnClick(this, new RoutedEventArgs());
             if (GwWritingInputBox != null)
