@@ -790,7 +790,7 @@ namespace welvatia
             SetActivePrimaryNav("Template");
 
             // 选中模板所在分类，并预加载模板数据
-            SelectDocumentTemplateCategory(template.CategoryName, scrollIntoView: true);
+            SelectDocumentTemplateCategory(template.CategoryName, showList: true);
             // The API preload starts after the category is selected and is not awaited, so the
             // detail dialog opens immediately.
             StartDocumentTemplateApiPreload();
@@ -798,7 +798,7 @@ namespace welvatia
             // 若本地没有该模板，再次选中其分类
             if (!_documentTemplates.Any(item => string.Equals(item.Title, template.Title, StringComparison.OrdinalIgnoreCase)))
             {
-                SelectDocumentTemplateCategory(template.CategoryName, scrollIntoView: true);
+                SelectDocumentTemplateCategory(template.CategoryName, showList: true);
             }
 
             // 只打开详情弹窗

@@ -10,10 +10,40 @@ namespace welvatia;
 public partial class MainWindow
 {
 
+    private const string MaterialSearchPlaceholder = "搜索素材";
+
+    private SampleArticleItem? _currentSampleArticle;
     private DocumentTemplateItem? _currentDocumentTemplate;
+    private MaterialResourceItem? _currentMaterialResource;
     private bool _documentTemplatesLoadedFromApi;
     private bool _documentTemplatesLoadingFromApi;
     private bool _materialResourcesLoadedFromApi;
+
+    /// <summary>
+    /// Default name of a downloaded file: the cleaned title, or <paramref name="fallbackName"/>
+    /// when the title is blank, plus the extension.
+    /// </summary>
+    private static string BuildDownloadFileName(string? title, string fallbackName, string extension)
+    {
+        return (string.IsNullOrWhiteSpace(title) ? fallbackName : SanitizeFileName(title)) + extension;
+    }
+
+    /// <summary>
+    /// Replaces the characters a file name cannot hold with "_" and keeps at most 60 characters;
+    /// a blank name becomes "文档".
+    /// </summary>
+    private static string SanitizeFileName(string? name)
+    {
+        var invalidChars = System.IO.Path.GetInvalidFileNameChars();
+        var cleaned = new string((name ?? string.Empty).Trim().Select(ch => invalidChars.Contains(ch) ? '_' : ch).ToArray());
+        if (cleaned.Length > 60)
+        {
+            cleaned = cleaned[..60];
+        }
+
+        cleaned = cleaned.Trim().TrimEnd('.');
+        return cleaned.Length == 0 ? "文档" : cleaned;
+    }
 
     private void RefreshHomeDocEntries()
     {

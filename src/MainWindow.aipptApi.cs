@@ -511,7 +511,7 @@ namespace welvatia
                 return;
             }
 
-            SelectDocumentTemplateCategory(category.Name, refreshApi: true);
+            SelectDocumentTemplateCategory(category.Name, showList: true);
             StartDocumentTemplateApiPreload();
         }
 
