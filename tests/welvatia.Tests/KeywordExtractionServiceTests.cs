@@ -15,6 +15,29 @@ public class KeywordExtractionServiceTests
     }
 
     [Fact]
+    public async Task TokenIsFetchedOnceThenReusedFromTheSession()
+    {
+        new UserSession().Save();
+        await new KeywordExtractionService().ExtractKeywordsAsync("春天的校园里开满了鲜花。");
+        var token = UserSession.Load().CachedKeywordToken;
+        Assert.NotEmpty(token);
+
+        await new KeywordExtractionService().ExtractKeywordsAsync("秋天的校园里落满了树叶。");
+        Assert.Equal(token, UserSession.Load().CachedKeywordToken);
+    }
+
+    [Fact]
+    public async Task ErrorMessageInTheReplyIsThrownWithItsText()
+    {
+        new UserSession { CachedKeywordToken = "expired", CachedKeywordTokenTimeUtc = DateTime.UtcNow }.Save();
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new KeywordExtractionService().ExtractKeywordsAsync("任意文本"));
+        Assert.Equal("Access token invalid or no longer valid", error.Message);
+        new UserSession().Save();
+    }
+
+    [Fact]
     public async Task BlankTextIsRefusedBeforeAnyRequest()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
