@@ -34,14 +34,7 @@ public partial class MainWindow
     /// </summary>
     private static string SanitizeFileName(string? name)
     {
-        var invalidChars = System.IO.Path.GetInvalidFileNameChars();
-        var cleaned = new string((name ?? string.Empty).Trim().Select(ch => invalidChars.Contains(ch) ? '_' : ch).ToArray());
-        if (cleaned.Length > 60)
-        {
-            cleaned = cleaned[..60];
-        }
-
-        cleaned = cleaned.Trim().TrimEnd('.');
+        var cleaned = Utils.DocxExportHelper.SanitizeFileName(name);
         return cleaned.Length == 0 ? "文档" : cleaned;
     }
 

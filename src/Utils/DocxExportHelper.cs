@@ -12,6 +12,7 @@ namespace welvatia.Utils;
 public static partial class DocxExportHelper
 {
     private const int TitleFromContentLength = 20;
+    private const int MaxFileNameLength = 60;
 
     /// <summary>
     /// "title_yyyyMMddHHmmss.ext": the sanitised title, else the start of the content, else "文档".
@@ -29,12 +30,19 @@ public static partial class DocxExportHelper
     }
 
     /// <summary>
-    /// Replaces the characters a file name cannot hold with "_" and trims the result.
+    /// Replaces the characters a file name cannot hold with "_", keeps at most 60 characters and
+    /// drops trailing dots; a blank name gives "".
     /// </summary>
     public static string SanitizeFileName(string? name)
     {
         var invalid = Path.GetInvalidFileNameChars().Concat(['\\', '/', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
-        return new string((name ?? string.Empty).Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim();
+        var cleaned = new string((name ?? string.Empty).Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray());
+        if (cleaned.Length > MaxFileNameLength)
+        {
+            cleaned = cleaned[..MaxFileNameLength];
+        }
+
+        return cleaned.Trim().TrimEnd('.');
     }
 
     /// <summary>
