@@ -7,15 +7,6 @@ namespace welvatia.Services;
 
 public sealed partial class GwWritingStreamService
 {
-    /// <summary>
-    /// Streams an article into <paramref name="editor"/> on its UI thread: each line break ends the
-    /// current paragraph through <paramref name="insertDivider"/>, text goes through
-    /// <paramref name="appendElementText"/>, and the run being written is tracked through
-    /// <paramref name="getCurrentRun"/>/<paramref name="setCurrentRun"/> (null at the start of a line).
-    /// With <paramref name="renderMarkup"/> the "#" heading marks at a line's start are not written.
-    /// Text already shown stays when the stream fails or is cancelled; a failure's message goes to
-    /// <paramref name="onErrorDetails"/> before it is rethrown.
-    /// </summary>
     public async Task GenerateArticleAsync(
         string promptId,
         IReadOnlyList<string> conditions,
@@ -29,8 +20,9 @@ public sealed partial class GwWritingStreamService
         bool renderMarkup,
         CancellationToken cancellationToken)
     {
-        // Marks held back at a line's start until the line's first real character arrives.
+        // With renderMarkup a line's leading "#" marks wait for its first real character and go on with it.
         var lineStart = new StringBuilder();
+        setCurrentRun(null);
 
         void AppendSegment(string segment)
         {
@@ -42,12 +34,12 @@ public sealed partial class GwWritingStreamService
             if (renderMarkup && getCurrentRun() is null)
             {
                 lineStart.Append(segment);
-                segment = lineStart.ToString().TrimStart('#', ' ', '\t', '　');
-                if (segment.Length == 0)
+                if (lineStart.ToString().TrimStart('#', ' ', '\t', '　').Length == 0)
                 {
                     return;
                 }
 
+                segment = lineStart.ToString();
                 lineStart.Clear();
             }
 
