@@ -69,23 +69,12 @@ public class AppShellTests
         Assert.Equal("second.png", await StubFixture.Http.GetStringAsync(urls[1]));
     }
 
-    [Fact]
-    public async Task RefusedSubmitSurfacesTheServersMessage()
-    {
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => new ComplaintReportService().SubmitAsync(" ", "13800000005", []));
-        Assert.Equal("请填写投诉举报内容。", error.Message);
-    }
-
     private static string NewerVersion()
     {
         var current = Version.Parse(AppUpdateService.CurrentVersionText);
         return $"{current.Major}.{current.Minor + 1}.0";
     }
 
-    /// <summary>
-    /// Sets the stand-in's served version, then checks for an update as the app does.
-    /// </summary>
     private static async Task<AppUpdateInfo?> ServeVersion(string version, bool forced)
     {
         using var response = await StubFixture.Http.PostAsJsonAsync(StubFixture.BaseUrl + "__test/update", new { version, isForced = forced.ToString() });

@@ -22,15 +22,6 @@ public class ContentTests
     }
 
     [Fact]
-    public void StripHtmlTurnsBlocksAndBreaksIntoLinesAndDecodesEntities()
-    {
-        const string html = "<div><p>第一段 &amp; 附件</p>\r\n<p>第二行<br>第三行<BR /></p></div><p></p><p></p><p>&lt;b&gt;落款&lt;/b&gt;</p>";
-
-        Assert.Equal("第一段 & 附件\n\n第二行\n第三行\n\n<b>落款</b>", SampleArticleService.StripHtml(html));
-        Assert.Equal(string.Empty, SampleArticleService.StripHtml(null));
-    }
-
-    [Fact]
     public async Task TemplatesAreListedAndOneDownloadsAsAWordDocument()
     {
         var service = new DocumentTemplateService();

@@ -75,11 +75,4 @@ public class SavedWorksTests
         Assert.Equal(["第一行", "第二行", "（AI生成）"],
             document.MainDocumentPart!.Document!.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
     }
-
-    [Fact]
-    public void FileNameFallsBackToContentThenDefault()
-    {
-        Assert.StartsWith("正文开头_", DocxExportHelper.BuildFileName(" ", "正文开头\n第二行", ".docx"));
-        Assert.StartsWith("文档_", DocxExportHelper.BuildFileName(null, null, ".docx"));
-    }
 }

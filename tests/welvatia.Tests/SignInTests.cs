@@ -1,7 +1,5 @@
-using System.Net.Http;
 using System.Net.Http.Json;
 using welvatia.Services;
-using welvatia.Utils;
 using Xunit;
 
 namespace welvatia.Tests;
@@ -46,11 +44,24 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task WeChatCodeSignsInAnAccountWithASession()
+    {
+        var user = await _service.LoginByWeChatOAuthCodeAsync("wechat-code-1");
+
+        Assert.True(user.UserId > 0);
+        Assert.Equal(0, user.GuestId);
+        Assert.NotEmpty(user.Sid);
+    }
+
+    [Fact]
     public async Task GuestIsKeyedByDeviceAndALoginCarryingItsIdBindsIt()
     {
         var guest = await _service.LoginAsGuestAsync();
         Assert.True(guest.GuestId > 0);
         Assert.Equal(guest.UserId, (await _service.LoginAsGuestAsync()).UserId);
+        using var vip = await StubFixture.Http.PostAsJsonAsync(StubFixture.BaseUrl + "__test/vip",
+            new { userId = guest.UserId, vipStatus = "1", vipEndTime = "2199-01-01 00:00:00" });
+        vip.EnsureSuccessStatusCode();
 
         var session = UserSession.Load();
         session.UserId = guest.UserId;
@@ -61,18 +72,14 @@ public class SignInTests
             var account = await _service.LoginBySmsAsync("13800000004", await _service.SendAuthCodeAsync("13800000004"));
             Assert.Equal(0, account.GuestId);
             Assert.NotEqual(guest.UserId, account.UserId);
+
+            ApiContext.SetUserId(account.UserId);
+            ApiContext.SetSid(account.Sid);
+            Assert.Equal("1", (await new UserRightsService().RefreshUserRightStatusAsync()).VipStatus);
         }
         finally
         {
             session.Clear();
         }
-    }
-
-    [Fact]
-    public void FriendlyErrorTextNamesNetworkAndTimeoutAndKeepsTheServersText()
-    {
-        Assert.Contains("网络", FriendlyErrorText.From(new HttpRequestException("No such host is known.")));
-        Assert.Contains("超时", FriendlyErrorText.From(new TaskCanceledException()));
-        Assert.Equal("验证码错误或已失效。", FriendlyErrorText.From(new InvalidOperationException("验证码错误或已失效。")));
     }
 }

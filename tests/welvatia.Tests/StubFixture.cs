@@ -8,10 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace welvatia.Tests;
 
-/// <summary>
-/// Starts the stand-in server in-process on a free loopback port before any test runs, points
-/// WELVATIA_API_BASE_URL at it, and moves the user's application-data folder to a temporary one.
-/// </summary>
+// Before any test: the stand-in on a free loopback port, and a temporary application-data folder.
 internal static class StubFixture
 {
     public static string BaseUrl { get; private set; } = string.Empty;

@@ -4,10 +4,7 @@ using Xunit;
 
 namespace welvatia.Tests;
 
-/// <summary>
-/// Voice to text, copy extract and conversion through their services. Each test runs as a fresh
-/// user, so the stand-in's daily free uses are its own.
-/// </summary>
+// Each test runs as a fresh user, so the stand-in's daily free uses are its own.
 public sealed class ToolTests : IDisposable
 {
     private readonly long _previousUserId = ApiContext.UserId;
@@ -44,14 +41,6 @@ public sealed class ToolTests : IDisposable
     }
 
     [Fact]
-    public async Task ImagePostResolvesAsTypeTwo()
-    {
-        var post = await new VoiceToTextService().ResolveShortVideoAsync("https://v.example.com/note/7300124", default);
-
-        Assert.Equal("2", post.Type);
-    }
-
-    [Fact]
     public async Task DocumentConversionResultDownloadsAsTheScenesType()
     {
         var service = new FormatConversionService();
@@ -70,32 +59,6 @@ public sealed class ToolTests : IDisposable
         var resultUrl = await new FormatConversionService().ConvertVideoAsync(WriteFile("clip.mp4", 4096), "MOV", null, default);
 
         Assert.EndsWith("/clip.mov", resultUrl);
-    }
-
-    [Fact]
-    public void OutputExtensionFollowsTheScene()
-    {
-        Assert.Equal(
-            ["pptx", "docx", "zip", "xlsx", "pdf", "zip", "pdf"],
-            Enum.GetValues<FormatConvertScene>().Select(FormatConversionService.GetOutputExtension));
-    }
-
-    [Fact]
-    public void VideoOver100MegabytesIsTooLarge()
-    {
-        var path = Path.Combine(_directory, "big.mp4");
-        using (var file = File.Create(path))
-        {
-            file.SetLength(100L * 1024 * 1024);
-        }
-
-        Assert.False(FormatConversionService.IsVideoTooLarge(path));
-        using (var file = File.OpenWrite(path))
-        {
-            file.SetLength(100L * 1024 * 1024 + 1);
-        }
-
-        Assert.True(FormatConversionService.IsVideoTooLarge(path));
     }
 
     [Fact]

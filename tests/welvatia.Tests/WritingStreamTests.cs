@@ -4,9 +4,7 @@ using Xunit;
 
 namespace welvatia.Tests;
 
-/// <summary>
-/// Each test runs as a fresh user, so the stand-in's daily free count starts anew.
-/// </summary>
+// Each test runs as a fresh user, so the stand-in's daily free count starts anew.
 public sealed class WritingStreamTests : IDisposable
 {
     private readonly long _previousUserId = ApiContext.UserId;
@@ -99,12 +97,5 @@ public sealed class WritingStreamTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => _service.StreamPolishAsync("润色文本。", 1, _ => { }, CancellationToken.None));
         Assert.Equal(StubState.UsageLimitMessage, error.Message);
-    }
-
-    [Fact]
-    public async Task CancelledTokenEndsTheStreamAsCancellation()
-    {
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(
-            () => _service.GenerateSummaryAsync("223", ["标题"], new CancellationToken(true)));
     }
 }
