@@ -22,20 +22,10 @@ public sealed class VoiceToTextService
     public Task<string> ConvertRemoteAsync(string mediaUrl, IProgress<string>? progress, CancellationToken cancellationToken) =>
         RecognizeAsync(new { mediaUrl }, progress, cancellationToken);
 
-    /// <summary>
-    /// Throws when a video comes back without a play address, so the caller never transcribes an
-    /// empty URL.
-    /// </summary>
     public async Task<ShortVideoResolveResult> ResolveShortVideoAsync(string shareUrl, CancellationToken cancellationToken)
     {
         var data = await ApiClient.PostAsync("api/shortvideo/resolve", new { url = shareUrl }, cancellationToken);
-        var result = new ShortVideoResolveResult(ApiClient.ReadString(data, "type"), ApiClient.ReadString(data, "playAddr"));
-        if (result.Type != "2" && string.IsNullOrWhiteSpace(result.PlayAddr))
-        {
-            throw new InvalidOperationException("未能解析出视频地址，请检查链接。");
-        }
-
-        return result;
+        return new ShortVideoResolveResult(ApiClient.ReadString(data, "type"), ApiClient.ReadString(data, "playAddr"));
     }
 
     private static async Task<string> RecognizeAsync(object body, IProgress<string>? progress, CancellationToken cancellationToken)
