@@ -54,7 +54,7 @@ public sealed partial class GwWritingStreamService
         bool singleParagraph,
         CancellationToken cancellationToken)
     {
-        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken).ConfigureAwait(false);
+        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken);
         return singleParagraph ? string.Concat(SplitLines(text)) : text.Trim();
     }
 
@@ -73,7 +73,7 @@ public sealed partial class GwWritingStreamService
         int minItems,
         CancellationToken cancellationToken)
     {
-        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken).ConfigureAwait(false);
+        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken);
         var lines = SplitLines(text);
         if (lines.Count < minItems)
         {
@@ -95,12 +95,9 @@ public sealed partial class GwWritingStreamService
     public Task StreamImitationAsync(string theme, string sourceText, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(ImitatePath, new { theme, source = sourceText }, onDelta, cancellationToken);
 
-    /// <summary>
-    /// Hands each delta to <paramref name="onDelta"/> on a pool thread, as it arrives.
-    /// </summary>
     private static async Task StreamAsync(string path, object body, Action<string> onDelta, CancellationToken cancellationToken)
     {
-        await foreach (var delta in ApiClient.StreamAsync(path, body, cancellationToken).ConfigureAwait(false))
+        await foreach (var delta in ApiClient.StreamAsync(path, body, cancellationToken))
         {
             onDelta(delta);
         }
@@ -109,7 +106,7 @@ public sealed partial class GwWritingStreamService
     private static async Task<string> CollectAsync(string promptId, string content, IReadOnlyList<string> conditions, CancellationToken cancellationToken)
     {
         var text = new StringBuilder();
-        await StreamAsync(GeneratePath, new { promptId, content, conditions }, delta => text.Append(delta), cancellationToken).ConfigureAwait(false);
+        await StreamAsync(GeneratePath, new { promptId, content, conditions }, delta => text.Append(delta), cancellationToken);
         return text.ToString();
     }
 
