@@ -4,10 +4,6 @@ using System.Text.Json;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// AI PPT backend calls: the streamed outline, the edited outline, the template list and the URL
-/// of the task page that builds the deck.
-/// </summary>
 public sealed class AipptStreamService
 {
     /// <summary>
@@ -49,15 +45,9 @@ public sealed class AipptStreamService
         EmitRows(pending.ToString(), onChunk);
     }
 
-    /// <summary>
-    /// Stores the user's edited outline (markdown rows) under <paramref name="outlineId"/>.
-    /// </summary>
     public Task EditOutlineAsync(string outlineId, string outlineMarkdown, CancellationToken cancellationToken) =>
         ApiClient.PostAsync("api/aippt/outline/edit", new { outlineId, outline = outlineMarkdown }, cancellationToken, CreateError);
 
-    /// <summary>
-    /// Returns one page of PPT templates; an empty <paramref name="categoryCode"/> means every category.
-    /// </summary>
     public async Task<IReadOnlyList<AipptTemplateItem>> GetTemplatesAsync(
         int page,
         int size,
@@ -85,11 +75,6 @@ public sealed class AipptStreamService
             .ToList();
     }
 
-    /// <summary>
-    /// Builds the URL of the task page that makes the deck from the outline and the template.
-    /// The page decides VIP rights from the user id and session; <paramref name="vipStatus"/> is only
-    /// passed along.
-    /// </summary>
     public string BuildPptTaskWebUrl(string outlineId, string templateId, string pptName, string presenter, string vipStatus)
     {
         var query = string.Join("&", new[]
@@ -127,10 +112,6 @@ public sealed class AipptStreamService
         new AipptApiException(code, int.TryParse(businessCode, out var parsed) ? parsed : 0, message);
 }
 
-/// <summary>
-/// An AI PPT server error. <see cref="BusinessCode"/> 200306 marks the daily usage limit.
-/// Derives from InvalidOperationException, so handlers catching that type also catch this.
-/// </summary>
 public sealed class AipptApiException : InvalidOperationException
 {
     public AipptApiException(int code, int businessCode, string message)
@@ -145,10 +126,6 @@ public sealed class AipptApiException : InvalidOperationException
     public int BusinessCode { get; }
 }
 
-/// <summary>
-/// One row of the streamed outline (level 1-4), or the outline id when <see cref="IsOutlineId"/>.
-/// The text is edited in place by the user, so it reports its changes to the binding.
-/// </summary>
 public sealed class PptOutlineChunk : INotifyPropertyChanged
 {
     private string _text = string.Empty;
@@ -175,9 +152,6 @@ public sealed class PptOutlineChunk : INotifyPropertyChanged
     }
 }
 
-/// <summary>
-/// A PPT template card of the gallery; <see cref="Id"/> is sent as the task's templateId.
-/// </summary>
 public sealed class AipptTemplateItem
 {
     public string Id { get; init; } = string.Empty;
@@ -185,9 +159,6 @@ public sealed class AipptTemplateItem
     public string FileName { get; init; } = string.Empty;
 }
 
-/// <summary>
-/// A template category tab; an empty <see cref="Code"/> means every category.
-/// </summary>
 public sealed class AipptTemplateCategoryItem
 {
     public string Code { get; init; } = string.Empty;

@@ -1,9 +1,5 @@
 namespace welvatia.Services;
 
-/// <summary>
-/// Process-wide request credentials and settings shared by every service. Plain static state only:
-/// it is read from thread-pool threads and holds no UI.
-/// </summary>
 public static class ApiContext
 {
     public const string AppId = "YOUR_APP_ID";
@@ -15,29 +11,17 @@ public static class ApiContext
 
     public static string AppDisplayName => "welvatia";
 
-    /// <summary>
-    /// Backend root, from WELVATIA_API_BASE_URL; always ends with a slash.
-    /// </summary>
     public static string BaseUrl { get; } = NormalizeBaseUrl(
         Environment.GetEnvironmentVariable("WELVATIA_API_BASE_URL") ?? "http://localhost:5080/");
 
-    /// <summary>
-    /// Install channel, set once at startup by <see cref="AppChannelService"/>.
-    /// </summary>
     public static string ChannelKey { get; internal set; } = "official";
 
     public static long UserId => Interlocked.Read(ref _userId);
 
     public static string Sid => Volatile.Read(ref _sid);
 
-    /// <summary>
-    /// Version sent with every request, without the "+commit" suffix of the informational version.
-    /// </summary>
     public static string Version { get; } = ReadVersion();
 
-    /// <summary>
-    /// Device id: the session's MachineId, made once and saved.
-    /// </summary>
     public static string Df
     {
         get
@@ -82,6 +66,7 @@ public static class ApiContext
             .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
             .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
             .FirstOrDefault()?.InformationalVersion;
+        // The SDK appends "+commit" to the informational version.
         return version?.Split('+')[0] ?? assembly.GetName().Version?.ToString(3) ?? "1.0.1";
     }
 }

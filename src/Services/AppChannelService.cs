@@ -2,10 +2,6 @@ using System.IO;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// Works out the install channel once at startup from a "channel.txt" file beside the program
-/// (first line, e.g. "official" or "huawei") and stores it in <see cref="ApiContext.ChannelKey"/>.
-/// </summary>
 public static class AppChannelService
 {
     public static void Initialize()

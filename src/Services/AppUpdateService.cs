@@ -5,10 +5,6 @@ using welvatia.Utils;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// Checks the server for a newer version and downloads its installer. The download takes the URL of
-/// the last check that found an update, since its caller passes none.
-/// </summary>
 public static class AppUpdateService
 {
     private static readonly TimeSpan CheckTimeout = TimeSpan.FromSeconds(15);
@@ -36,9 +32,6 @@ public static class AppUpdateService
     public static string GetDefaultUpdatePackagePath(AppUpdateInfo info) =>
         Path.Combine(Path.GetTempPath(), ApiContext.AppDisplayName, $"{ApiContext.AppDisplayName}-setup-{info.VersionText}.exe");
 
-    /// <summary>
-    /// Reports percent progress (0-100); its messages are shown to the user as they are.
-    /// </summary>
     public static async Task DownloadUpdateAsync(string targetPath, IProgress<double> progress)
     {
         var url = _lastUpdate?.DownloadUrl;

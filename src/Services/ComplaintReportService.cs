@@ -3,18 +3,11 @@ using welvatia.Utils;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// The complaint/report form: uploads each image, then submits the text, contact and image URLs.
-/// Its messages are shown to the user as they are.
-/// </summary>
 public sealed class ComplaintReportService
 {
     private static readonly TimeSpan UploadTimeout = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan SubmitTimeout = TimeSpan.FromSeconds(15);
 
-    /// <summary>
-    /// Returns the uploaded image's URL.
-    /// </summary>
     public async Task<string> UploadImageAsync(string localPath)
     {
         using var timeout = new CancellationTokenSource(UploadTimeout);

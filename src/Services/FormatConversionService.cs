@@ -2,9 +2,6 @@ using System.IO;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// The document conversions the tool page offers; the name is sent to the backend as the scene.
-/// </summary>
 public enum FormatConvertScene
 {
     PdfToPpt,
@@ -16,9 +13,6 @@ public enum FormatConvertScene
     WordToPdf
 }
 
-/// <summary>
-/// A conversion refused by the backend. Code 400 with usage-limit text is a used-up daily limit.
-/// </summary>
 public sealed class FormatConversionApiException : InvalidOperationException
 {
     public FormatConversionApiException(int code, string message)
@@ -30,15 +24,8 @@ public sealed class FormatConversionApiException : InvalidOperationException
     public int Code { get; }
 }
 
-/// <summary>
-/// Document and video conversion on the backend: the file is uploaded, converted, and the result
-/// URL returned for a later download.
-/// </summary>
 public sealed class FormatConversionService
 {
-    /// <summary>
-    /// Largest video accepted (100 MB); copy extract takes media up to the same size.
-    /// </summary>
     public const long MaxVideoBytes = 100L * 1024 * 1024;
 
     private static readonly Func<int, string, string, Exception> Error =
@@ -47,18 +34,12 @@ public sealed class FormatConversionService
     public Task<string> ConvertDocumentAsync(FormatConvertScene scene, string filePath, IProgress<string>? progress, CancellationToken cancellationToken) =>
         ConvertAsync("api/convert/document", filePath, fileId => new { fileId, scene = scene.ToString() }, progress, cancellationToken);
 
-    /// <summary>
-    /// <paramref name="outputFormat"/> is a radio Tag such as "MP4"; it is sent in lower case.
-    /// </summary>
     public Task<string> ConvertVideoAsync(string filePath, string outputFormat, IProgress<string>? progress, CancellationToken cancellationToken) =>
         ConvertAsync("api/convert/video", filePath, fileId => new { fileId, format = outputFormat.ToLowerInvariant() }, progress, cancellationToken);
 
     public Task DownloadResultAsync(string resultUrl, string filePath, CancellationToken cancellationToken) =>
         ApiClient.DownloadAsync(resultUrl, filePath, null, cancellationToken);
 
-    /// <summary>
-    /// Lower-case extension without a dot; the image scenes give a .zip of page images.
-    /// </summary>
     public static string GetOutputExtension(FormatConvertScene scene) => scene switch
     {
         FormatConvertScene.PdfToPpt => "pptx",

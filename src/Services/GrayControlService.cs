@@ -1,15 +1,9 @@
 namespace welvatia.Services;
 
-/// <summary>
-/// Server-side feature flags ("gray control"), fetched in the background at startup.
-/// </summary>
 public static class GrayControlService
 {
     private sealed record GrayFlags(Dictionary<string, bool>? Flags);
 
-    /// <summary>
-    /// The flags of the last successful refresh; nothing reads them yet.
-    /// </summary>
     private static IReadOnlyDictionary<string, bool> Flags { get; set; } = new Dictionary<string, bool>();
 
     /// <summary>

@@ -3,12 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// AI text generation of the writing pages: template generation (summary, outline, article, form and
-/// official-document writing), polish, rewrite, proofread and imitation, each streamed from the backend.
-/// It sets no timeout of its own (the callers' tokens time it out); a server error is thrown as
-/// <see cref="InvalidOperationException"/> carrying the server's message.
-/// </summary>
 public sealed partial class GwWritingStreamService
 {
     private const string GeneratePath = "api/writing/generate";
@@ -17,9 +11,7 @@ public sealed partial class GwWritingStreamService
     private const string ProofreadPath = "api/writing/proofread";
     private const string ImitatePath = "api/writing/imitate";
 
-    /// <summary>
-    /// Numbering or bullet at the start of an outline line: "1.", "2、", "一、", "（一）", "#", "-", "*".
-    /// </summary>
+    // Numbering or bullet at the start of an outline line: "1.", "2、", "一、", "（一）", "#", "-", "*".
     private static readonly Regex OutlineNumbering = new(
         @"^\s*(?:#+|[-*•·]|\d+\s*[.、．)）]|[一二三四五六七八九十百]+\s*[、.．]|[（(]\s*[一二三四五六七八九十\d]+\s*[)）])\s*",
         RegexOptions.Compiled);
@@ -32,20 +24,12 @@ public sealed partial class GwWritingStreamService
     public Task StreamGenerateAsync(object request, Action<string>? onReasoning, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(GeneratePath, request, onDelta, cancellationToken);
 
-    /// <summary>
-    /// Streams a document written from the free text <paramref name="content"/>; an empty prompt id
-    /// lets the server use its default official-document prompt.
-    /// </summary>
     public Task StreamGenerateAsync(string content, string? promptId, Action<string>? onReasoning, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(GeneratePath, new { promptId = promptId ?? string.Empty, content, conditions = Array.Empty<string>() }, onDelta, cancellationToken);
 
     public Task<string> GenerateSummaryAsync(string promptId, IReadOnlyList<string> conditions, CancellationToken cancellationToken) =>
         GenerateSummaryAsync(promptId, string.Empty, conditions, false, false, cancellationToken);
 
-    /// <summary>
-    /// Returns the whole summary, trimmed. <paramref name="sendContent"/> puts <paramref name="content"/>
-    /// in the request; <paramref name="singleParagraph"/> joins the reply's lines into one paragraph.
-    /// </summary>
     public async Task<string> GenerateSummaryAsync(
         string promptId,
         string content,

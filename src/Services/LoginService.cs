@@ -1,9 +1,5 @@
 namespace welvatia.Services;
 
-/// <summary>
-/// A signed-in (or guest) user as the sign-in calls return it. <see cref="GuestId"/> &gt; 0 marks a
-/// guest account; a blank <see cref="VipStatus"/> means "unknown, keep the saved value".
-/// </summary>
 public sealed record LoginSuccessResult(
     long UserId,
     string Sid,
@@ -13,20 +9,11 @@ public sealed record LoginSuccessResult(
     string VipStatus,
     long GuestId);
 
-/// <summary>
-/// An app-scan login QR: its scene id (polled) and either a data:image URL or the text to encode.
-/// </summary>
 public sealed record AppScanQrResult(string SenceId, string CodeUrl);
 
-/// <summary>
-/// Sign-in by SMS code, WeChat code, app-scan QR, and as a guest keyed by the device id. Every
-/// account login carries the saved guest id, so the server moves that guest's rights to the account.
-/// </summary>
 public sealed class LoginService
 {
-    /// <summary>
-    /// Short, because the guest login blocks the UI thread.
-    /// </summary>
+    // Short, because the guest login blocks the UI thread.
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>
@@ -47,9 +34,6 @@ public sealed class LoginService
         await QueryAsync("api/user/login/wechat", new { code, guestId = CurrentGuestId() })
         ?? throw new InvalidOperationException("微信登录失败，请稍后重试。");
 
-    /// <summary>
-    /// Null while the scan is pending.
-    /// </summary>
     public Task<LoginSuccessResult?> QueryWeChatQrLoginAsync(string senceId) =>
         QueryAsync("api/user/login/wechat-qr/query", new { senceId, guestId = CurrentGuestId() });
 
@@ -66,13 +50,12 @@ public sealed class LoginService
     public Task<LoginSuccessResult?> QueryAppScanLoginAsync(string senceId) =>
         QueryAsync("api/user/login/app-scan/query", new { senceId, guestId = CurrentGuestId() });
 
-    /// <summary>
-    /// The server keys the guest by the device id (the X-Df header).
-    /// </summary>
+    // The server keys the guest by the device id (the X-Df header).
     public async Task<LoginSuccessResult> LoginAsGuestAsync() =>
         await QueryAsync("api/user/login/guest", null)
         ?? throw new InvalidOperationException("游客登录失败，请稍后重试。");
 
+    // Account logins carry the saved guest id, so the server moves that guest's rights to the account.
     private static long CurrentGuestId() => UserSession.Load().GuestId;
 
     private static async Task<LoginSuccessResult?> QueryAsync(string path, object? body)

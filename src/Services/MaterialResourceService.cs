@@ -2,9 +2,6 @@ using welvatia.Models;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// Material packages: the categories with their items, and the .zip download of one package.
-/// </summary>
 public sealed class MaterialResourceService
 {
     public async Task<IReadOnlyList<MaterialResourceCategoryItem>> GetCategoriesAsync(CancellationToken cancellationToken = default)
@@ -13,12 +10,9 @@ public sealed class MaterialResourceService
         return data?.Categories ?? [];
     }
 
-    /// <summary>
-    /// Writes the material's .zip package to <paramref name="filePath"/>. A material known only
-    /// from the bundled catalog has no download link.
-    /// </summary>
     public async Task DownloadMaterialAsync(MaterialResourceItem material, string filePath, CancellationToken cancellationToken = default)
     {
+        // A material known only from the bundled catalog has no download link.
         if (string.IsNullOrWhiteSpace(material.DownloadUrl))
         {
             throw new InvalidOperationException("该素材暂未开放下载，请稍后再试。");

@@ -4,9 +4,6 @@ using welvatia.Models;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// Sample articles of the Example page, one category and page at a time.
-/// </summary>
 public sealed class SampleArticleService
 {
     private const int PageSize = 20;
@@ -15,9 +12,6 @@ public sealed class SampleArticleService
     private static readonly Regex Tags = new("<[^>]*>", RegexOptions.Compiled);
     private static readonly Regex ExtraLineBreaks = new(@"\n{3,}", RegexOptions.Compiled);
 
-    /// <summary>
-    /// Fetches one page of the category's articles, each stamped with <paramref name="categoryName"/>.
-    /// </summary>
     public async Task<IReadOnlyList<SampleArticleItem>> GetArticlesAsync(
         int categoryId,
         string categoryName,
@@ -37,10 +31,6 @@ public sealed class SampleArticleService
         return items;
     }
 
-    /// <summary>
-    /// Turns an article body into plain text: line breaks, paragraph and block ends become new
-    /// lines, other tags go, entities are decoded, and runs of blank lines shrink to one.
-    /// </summary>
     public static string StripHtml(string? html)
     {
         if (string.IsNullOrWhiteSpace(html))

@@ -4,10 +4,6 @@ using welvatia.Models;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// The saved works ("我的作品"), kept in SQLite beside the session file. Rows belong to the
-/// signed-in user of the moment; the same category and content is stored once per user.
-/// </summary>
 public sealed class SavedWorkRepository
 {
     private static readonly string DatabasePath = Path.Combine(
@@ -60,9 +56,6 @@ public sealed class SavedWorkRepository
         return command.ExecuteScalar() as string;
     }
 
-    /// <summary>
-    /// A null Content means the row is gone.
-    /// </summary>
     public (string? Content, string? ContentXaml) GetSnapshotById(string id)
     {
         using var connection = Open();
@@ -90,9 +83,6 @@ public sealed class SavedWorkRepository
         return ExecuteUnique(command);
     }
 
-    /// <summary>
-    /// False when the same category and content is already saved.
-    /// </summary>
     public bool Save(string category, string title, string content, string? contentXaml, string? inputText)
     {
         using var connection = Open();
@@ -124,9 +114,6 @@ public sealed class SavedWorkRepository
         }
     }
 
-    /// <summary>
-    /// Every command is scoped to the signed-in user through the $user parameter.
-    /// </summary>
     private static SqliteCommand Command(SqliteConnection connection, string sql)
     {
         var command = connection.CreateCommand();

@@ -2,25 +2,15 @@ using welvatia.Models;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// VIP state of the current user: "1" is VIP; a blank value means unknown, and callers keep what
-/// they had. VipEndTime reads "yyyy-MM-dd HH:mm:ss".
-/// </summary>
 public sealed record UserRightStatusResult(string VipStatus, string VipEndTime);
 
 public sealed record UserRightResult(int TotalPoints, int MonthPoints, int OilPoints);
 
-/// <summary>
-/// The "list" wrapper of list replies.
-/// </summary>
 internal sealed record ApiList<T>(IReadOnlyList<T>? List);
 
-/// <summary>
-/// Read-only queries of the current user's rights (VIP state, points, records, orders). It saves
-/// nothing and touches no UI; the short timeout matters because one caller blocks the UI thread.
-/// </summary>
 public sealed class UserRightsService
 {
+    // Short, because one caller blocks the UI thread.
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
 
     public async Task<UserRightStatusResult> RefreshUserRightStatusAsync()
@@ -40,9 +30,6 @@ public sealed class UserRightsService
             ApiClient.ReadInt(data, "oilPoints"));
     }
 
-    /// <summary>
-    /// Points records of <paramref name="type"/> "add" or "expend".
-    /// </summary>
     public Task<IReadOnlyList<UserRightRecordItem>> GetUserRightRecordsAsync(string type) =>
         ReadListAsync<UserRightRecordItem>("api/user/rights/records", new { type });
 

@@ -1,15 +1,7 @@
 namespace welvatia.Services;
 
-/// <summary>
-/// A resolved short-video share link: Type "2" is an image post (nothing to transcribe), any other
-/// type is a video whose media sits at <see cref="PlayAddr"/>.
-/// </summary>
 public sealed record ShortVideoResolveResult(string Type, string PlayAddr);
 
-/// <summary>
-/// Speech to text on the backend. A local file is uploaded first; a remote media URL is passed as
-/// it is. The transcript carries [mm:ss] stamps.
-/// </summary>
 public sealed class VoiceToTextService
 {
     public async Task<string> ConvertAsync(string filePath, IProgress<string>? progress, CancellationToken cancellationToken)
