@@ -7,16 +7,8 @@ using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace welvatia.Utils;
 
-/// <summary>
-/// The rich-text export: maps the paragraphs and runs of an editor's FlowDocument to .docx.
-/// Must run on the UI thread.
-/// </summary>
 public static partial class DocxExportHelper
 {
-    /// <summary>
-    /// Paragraphs and runs keep bold, italic, underline, strike-through, size, colour and
-    /// alignment; the notice is appended as a last paragraph.
-    /// </summary>
     public static void ExportRichText(string filePath, FlowDocument document, string? notice)
     {
         Write(filePath, document.Blocks.OfType<Paragraph>().Select(ToDocxParagraph).ToList(), notice);

@@ -5,18 +5,11 @@ using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace welvatia.Utils;
 
-/// <summary>
-/// Word (.docx) export of results. The rich-text part, which reads a WPF FlowDocument, is in
-/// DocxExportHelper.Wpf.cs.
-/// </summary>
 public static partial class DocxExportHelper
 {
     private const int TitleFromContentLength = 20;
     private const int MaxFileNameLength = 60;
 
-    /// <summary>
-    /// "title_yyyyMMddHHmmss.ext": the sanitised title, else the start of the content, else "文档".
-    /// </summary>
     public static string BuildFileName(string? title, string? content, string extension)
     {
         var name = SanitizeFileName(title);
@@ -29,10 +22,6 @@ public static partial class DocxExportHelper
         return $"{(name.Length == 0 ? "文档" : name)}_{DateTime.Now:yyyyMMddHHmmss}{extension}";
     }
 
-    /// <summary>
-    /// Replaces the characters a file name cannot hold with "_", keeps at most 60 characters and
-    /// drops trailing dots; a blank name gives "".
-    /// </summary>
     public static string SanitizeFileName(string? name)
     {
         var invalid = Path.GetInvalidFileNameChars().Concat(['\\', '/', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
@@ -45,9 +34,6 @@ public static partial class DocxExportHelper
         return cleaned.Trim().TrimEnd('.');
     }
 
-    /// <summary>
-    /// One paragraph per line, then the notice as a last paragraph when one is given.
-    /// </summary>
     public static void ExportPlainText(string filePath, string text, string? notice = null)
     {
         var paragraphs = text.Replace("\r\n", "\n").Split('\n')

@@ -3,10 +3,6 @@ using System.Text.Json;
 
 namespace welvatia.Utils;
 
-/// <summary>
-/// Turns an exception into a short Chinese text for a message box. Service messages (the server's
-/// own text) are kept as they are.
-/// </summary>
 public static class FriendlyErrorText
 {
     public static string From(Exception ex) => ex switch

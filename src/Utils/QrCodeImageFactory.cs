@@ -4,10 +4,6 @@ using QRCoder;
 
 namespace welvatia.Utils;
 
-/// <summary>
-/// Frozen QR images for Image.Source: rendered from text, or decoded from a data:image URL.
-/// Both throw on bad input.
-/// </summary>
 public static class QrCodeImageFactory
 {
     public static BitmapSource Create(string content) =>

@@ -3,12 +3,6 @@ using System.Windows.Threading;
 
 namespace welvatia.Utils;
 
-/// <summary>
-/// Buffers streamed text from any thread and writes it on the UI thread in batches, one batch per
-/// interval, so a fast stream does not lay the editor out once per chunk. A tick is skipped while
-/// the defer check says so (a minimised window); <see cref="Flush"/> and <see cref="Dispose"/>
-/// write whatever is left regardless.
-/// </summary>
 public sealed class StreamingTextAppender : IDisposable
 {
     private readonly Dispatcher _dispatcher;
@@ -38,9 +32,6 @@ public sealed class StreamingTextAppender : IDisposable
             dispatcher);
     }
 
-    /// <summary>
-    /// Thread-safe; the text is written on a later tick.
-    /// </summary>
     public void Append(string text)
     {
         if (string.IsNullOrEmpty(text))
@@ -54,14 +45,8 @@ public sealed class StreamingTextAppender : IDisposable
         }
     }
 
-    /// <summary>
-    /// Writes the buffered text now, on the UI thread.
-    /// </summary>
     public void Flush() => OnUiThread(WritePending);
 
-    /// <summary>
-    /// Stops the timer and writes what is left, so a cancelled or failed stream keeps its text.
-    /// </summary>
     public void Dispose()
     {
         if (_disposed)
