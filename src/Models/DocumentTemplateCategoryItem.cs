@@ -1,8 +1,5 @@
 namespace welvatia.Models;
 
-/// <summary>
-/// A document-template category with its templates.
-/// </summary>
 public sealed class DocumentTemplateCategoryItem
 {
     public string Name { get; set; } = string.Empty;

@@ -1,8 +1,5 @@
 namespace welvatia.Models;
 
-/// <summary>
-/// A downloadable document template (.docx) and the URLs of its preview page images.
-/// </summary>
 public sealed class DocumentTemplateItem
 {
     public string Id { get; set; } = string.Empty;
@@ -15,14 +12,8 @@ public sealed class DocumentTemplateItem
 
     public string DownloadUrl { get; set; } = string.Empty;
 
-    /// <summary>
-    /// File type of the template, e.g. "docx".
-    /// </summary>
     public string Type { get; set; } = string.Empty;
 
-    /// <summary>
-    /// A short opening of the template's text.
-    /// </summary>
     public string Sample { get; set; } = string.Empty;
 
     public List<string> PreviewImages { get; set; } = new();

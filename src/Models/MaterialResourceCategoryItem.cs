@@ -1,8 +1,5 @@
 namespace welvatia.Models;
 
-/// <summary>
-/// A material category with its material packages.
-/// </summary>
 public sealed class MaterialResourceCategoryItem
 {
     public string Name { get; set; } = string.Empty;

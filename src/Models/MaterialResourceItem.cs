@@ -1,8 +1,5 @@
 namespace welvatia.Models;
 
-/// <summary>
-/// A material package: a .zip download holding the files named in <see cref="PreviewFiles"/>.
-/// </summary>
 public sealed class MaterialResourceItem
 {
     public string Id { get; set; } = string.Empty;
@@ -15,9 +12,6 @@ public sealed class MaterialResourceItem
 
     public string DownloadUrl { get; set; } = string.Empty;
 
-    /// <summary>
-    /// Names of the files in the package.
-    /// </summary>
     public List<string> PreviewFiles { get; set; } = new();
 
     public bool IsSelected { get; set; }

@@ -3,10 +3,6 @@ using System.Runtime.CompilerServices;
 
 namespace welvatia.Models;
 
-/// <summary>
-/// One purchasable plan of the VIP window. The window flips <see cref="IsSelected"/> and the display
-/// price in place without resetting its list, so both raise change notifications.
-/// </summary>
 public sealed class VipProductItem : INotifyPropertyChanged
 {
     private bool _isSelected;
@@ -20,9 +16,6 @@ public sealed class VipProductItem : INotifyPropertyChanged
 
     public string Title { get; init; } = string.Empty;
 
-    /// <summary>
-    /// Price as the server sends it, e.g. "198".
-    /// </summary>
     public string RealPrice { get; init; } = string.Empty;
 
     /// <summary>

@@ -1,8 +1,5 @@
 namespace welvatia.Models;
 
-/// <summary>
-/// One saved work ("我的作品") as listed, opened, copied and exported.
-/// </summary>
 public sealed class WritingWorkListItem
 {
     public string Id { get; set; } = string.Empty;
