@@ -3,12 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// AI text generation of the writing pages: template generation (summary, outline, article, form and
-/// official-document writing), polish, rewrite, proofread and imitation, each streamed from the backend.
-/// It sets no timeout of its own (the callers' tokens time it out); a server error is thrown as
-/// <see cref="InvalidOperationException"/> carrying the server's message.
-/// </summary>
 public sealed partial class GwWritingStreamService
 {
     private const string GeneratePath = "api/writing/generate";
@@ -17,9 +11,7 @@ public sealed partial class GwWritingStreamService
     private const string ProofreadPath = "api/writing/proofread";
     private const string ImitatePath = "api/writing/imitate";
 
-    /// <summary>
-    /// Numbering or bullet at the start of an outline line: "1.", "2、", "一、", "（一）", "#", "-", "*".
-    /// </summary>
+    // Numbering or bullet at the start of an outline line: "1.", "2、", "一、", "（一）", "#", "-", "*".
     private static readonly Regex OutlineNumbering = new(
         @"^\s*(?:#+|[-*•·]|\d+\s*[.、．)）]|[一二三四五六七八九十百]+\s*[、.．]|[（(]\s*[一二三四五六七八九十\d]+\s*[)）])\s*",
         RegexOptions.Compiled);
@@ -32,20 +24,12 @@ public sealed partial class GwWritingStreamService
     public Task StreamGenerateAsync(object request, Action<string>? onReasoning, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(GeneratePath, request, onDelta, cancellationToken);
 
-    /// <summary>
-    /// Streams a document written from the free text <paramref name="content"/>; an empty prompt id
-    /// lets the server use its default official-document prompt.
-    /// </summary>
     public Task StreamGenerateAsync(string content, string? promptId, Action<string>? onReasoning, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(GeneratePath, new { promptId = promptId ?? string.Empty, content, conditions = Array.Empty<string>() }, onDelta, cancellationToken);
 
     public Task<string> GenerateSummaryAsync(string promptId, IReadOnlyList<string> conditions, CancellationToken cancellationToken) =>
         GenerateSummaryAsync(promptId, string.Empty, conditions, false, false, cancellationToken);
 
-    /// <summary>
-    /// Returns the whole summary, trimmed. <paramref name="sendContent"/> puts <paramref name="content"/>
-    /// in the request; <paramref name="singleParagraph"/> joins the reply's lines into one paragraph.
-    /// </summary>
     public async Task<string> GenerateSummaryAsync(
         string promptId,
         string content,
@@ -54,7 +38,7 @@ public sealed partial class GwWritingStreamService
         bool singleParagraph,
         CancellationToken cancellationToken)
     {
-        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken).ConfigureAwait(false);
+        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken);
         return singleParagraph ? string.Concat(SplitLines(text)) : text.Trim();
     }
 
@@ -73,7 +57,7 @@ public sealed partial class GwWritingStreamService
         int minItems,
         CancellationToken cancellationToken)
     {
-        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken).ConfigureAwait(false);
+        var text = await CollectAsync(promptId, sendContent ? content : string.Empty, conditions, cancellationToken);
         var lines = SplitLines(text);
         if (lines.Count < minItems)
         {
@@ -95,12 +79,9 @@ public sealed partial class GwWritingStreamService
     public Task StreamImitationAsync(string theme, string sourceText, Action<string> onDelta, CancellationToken cancellationToken) =>
         StreamAsync(ImitatePath, new { theme, source = sourceText }, onDelta, cancellationToken);
 
-    /// <summary>
-    /// Hands each delta to <paramref name="onDelta"/> on a pool thread, as it arrives.
-    /// </summary>
     private static async Task StreamAsync(string path, object body, Action<string> onDelta, CancellationToken cancellationToken)
     {
-        await foreach (var delta in ApiClient.StreamAsync(path, body, cancellationToken).ConfigureAwait(false))
+        await foreach (var delta in ApiClient.StreamAsync(path, body, cancellationToken))
         {
             onDelta(delta);
         }
@@ -109,7 +90,7 @@ public sealed partial class GwWritingStreamService
     private static async Task<string> CollectAsync(string promptId, string content, IReadOnlyList<string> conditions, CancellationToken cancellationToken)
     {
         var text = new StringBuilder();
-        await StreamAsync(GeneratePath, new { promptId, content, conditions }, delta => text.Append(delta), cancellationToken).ConfigureAwait(false);
+        await StreamAsync(GeneratePath, new { promptId, content, conditions }, delta => text.Append(delta), cancellationToken);
         return text.ToString();
     }
 

@@ -1,15 +1,7 @@
 namespace welvatia.Services;
 
-/// <summary>
-/// A resolved short-video share link: Type "2" is an image post (nothing to transcribe), any other
-/// type is a video whose media sits at <see cref="PlayAddr"/>.
-/// </summary>
 public sealed record ShortVideoResolveResult(string Type, string PlayAddr);
 
-/// <summary>
-/// Speech to text on the backend. A local file is uploaded first; a remote media URL is passed as
-/// it is. The transcript carries [mm:ss] stamps.
-/// </summary>
 public sealed class VoiceToTextService
 {
     public async Task<string> ConvertAsync(string filePath, IProgress<string>? progress, CancellationToken cancellationToken)
@@ -22,20 +14,10 @@ public sealed class VoiceToTextService
     public Task<string> ConvertRemoteAsync(string mediaUrl, IProgress<string>? progress, CancellationToken cancellationToken) =>
         RecognizeAsync(new { mediaUrl }, progress, cancellationToken);
 
-    /// <summary>
-    /// Throws when a video comes back without a play address, so the caller never transcribes an
-    /// empty URL.
-    /// </summary>
     public async Task<ShortVideoResolveResult> ResolveShortVideoAsync(string shareUrl, CancellationToken cancellationToken)
     {
         var data = await ApiClient.PostAsync("api/shortvideo/resolve", new { url = shareUrl }, cancellationToken);
-        var result = new ShortVideoResolveResult(ApiClient.ReadString(data, "type"), ApiClient.ReadString(data, "playAddr"));
-        if (result.Type != "2" && string.IsNullOrWhiteSpace(result.PlayAddr))
-        {
-            throw new InvalidOperationException("未能解析出视频地址，请检查链接。");
-        }
-
-        return result;
+        return new ShortVideoResolveResult(ApiClient.ReadString(data, "type"), ApiClient.ReadString(data, "playAddr"));
     }
 
     private static async Task<string> RecognizeAsync(object body, IProgress<string>? progress, CancellationToken cancellationToken)
