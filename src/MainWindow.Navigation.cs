@@ -15,8 +15,8 @@ public partial class MainWindow
     /// </summary>
     private const int StaleNavigationClickMilliseconds = 1000;
 
-    private static readonly Brush PrimaryNavActiveBrush = Frozen(new SolidColorBrush(Color.FromRgb(0xF2, 0x37, 0x28)));
-    private static readonly Brush PrimaryNavInactiveBrush = Frozen(new SolidColorBrush(Color.FromRgb(0x4A, 0x58, 0x71)));
+    private static readonly Brush PrimaryNavActiveBrush = BrushFromHex("#F23728");
+    private static readonly Brush PrimaryNavInactiveBrush = BrushFromHex("#4A5871");
 
     /// <summary>
     /// Keyed by the nav keys (Home, SavedWorksWritingCategory, Example, Template, Material, Tools,
@@ -126,11 +126,5 @@ public partial class MainWindow
             UpdateInternalScrollingPageHeight();
             UpdateMainContentScrollingMode();
         });
-    }
-
-    private static Brush Frozen(Brush brush)
-    {
-        brush.Freeze();
-        return brush;
     }
 }
