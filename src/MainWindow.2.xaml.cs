@@ -530,13 +530,6 @@ public partial class MainWindow
         IndependentWritingResultEditor.Document.Blocks.Add(paragraph);
     }
 
-    /// <summary>
-    /// Renders one streamed piece of the article; line breaks arrive separately as
-    /// InsertGaokaoDivider. A piece that starts a line (the editor is empty or ends in the empty
-    /// paragraph a divider added) and begins with "#" becomes the article title, or a section
-    /// heading for "##" and "###", with the marker removed; the rest of that line then continues
-    /// in the heading paragraph. Every other piece is body text.
-    /// </summary>
     private void AppendGaokaoElementInlines(string text)
     {
         if (string.IsNullOrEmpty(text))
@@ -544,6 +537,8 @@ public partial class MainWindow
             return;
         }
 
+        // Only a piece that starts a line (an empty editor, or after a divider's empty paragraph)
+        // and begins with "#" is a heading: "#" the title, "##" and "###" a section heading.
         var lastBlock = IndependentWritingResultEditor.Document.Blocks.LastBlock;
         var atLineStart = lastBlock == null || lastBlock is Paragraph { Inlines.Count: 0 };
         var lineText = text.TrimStart();

@@ -38,22 +38,14 @@ namespace welvatia
         /// </summary>
         private const string AiGeneratedNotice = "（当前结果为AI生成，仅供参考）";
 
-        /// <summary>
-        /// The Works tabs' Tags. SavedWorksWritingCategory is also the Writing page and nav key.
-        /// </summary>
+        // The Works tabs' Tags; "Writing" is also the Writing page and nav key.
         private const string SavedWorksAllCategory = "All";
         private const string SavedWorksOfficialCategory = "Official";
         private const string SavedWorksRewriteCategory = "Rewrite";
         private const string SavedWorksWritingCategory = "Writing";
 
-        /// <summary>
-        /// The work shown on the SavedWorkResult page, updated in place on save.
-        /// </summary>
         private string? _savedWorkResultId;
 
-        /// <summary>
-        /// The card pressed on the Works page, opened on release.
-        /// </summary>
         private WritingWorkListItem? _pendingOpenWorkItem;
 
         private void OpenSavedWork_OnClick(object sender, RoutedEventArgs e)

@@ -9,11 +9,6 @@ namespace welvatia
 {
     public partial class MainWindow
     {
-        /// <summary>
-        /// One input field of a template (a "creator" in the catalog JSON). Key is the name the
-        /// request uses for the field's value; Options is either the choice list or, on an IsFirst
-        /// field, example values that line up by index across all creators of the template.
-        /// </summary>
         private sealed partial record WritingCreatorItem
         {
             public string Key { get; init; } = string.Empty;
@@ -26,31 +21,18 @@ namespace welvatia
 
             public bool IsNumber { get; init; }
 
-            /// <summary>
-            /// Maximum text length; zero or less means no limit.
-            /// </summary>
             public int Limit { get; init; }
 
-            /// <summary>
-            /// Input height in pixels; zero shows a field with options as option buttons.
-            /// </summary>
+            // Zero shows a field with options as option buttons.
             public double InputHeight { get; init; }
 
             public IReadOnlyList<string> Options { get; init; } = [];
 
             public bool IsFirst { get; init; }
 
-            /// <summary>
-            /// Position of the field's value in the positional condition list.
-            /// </summary>
             public int PromptIndex { get; init; }
         }
 
-        /// <summary>
-        /// One catalog card. PromptId holds the comma-separated prompt ids of the summary, outline
-        /// and content steps, or a single id. Num orders the cards inside a category. NewParam sends
-        /// the form conditions as a key-to-value map instead of a list.
-        /// </summary>
         private sealed record WritingTemplateItem(
             string Type,
             string Title,
@@ -63,17 +45,12 @@ namespace welvatia
         {
             public IReadOnlyList<WritingCreatorItem> Creators { get; init; } = [];
 
+            // Sends the form conditions as a key-to-value map instead of a list.
             public bool NewParam { get; init; }
         }
 
-        /// <summary>
-        /// One category tab of the writing catalog; Type matches WritingTemplateItem.Type.
-        /// </summary>
         private sealed record WritingCategoryItem(string Type, string Title);
 
-        /// <summary>
-        /// The creator field shown in a form, carried as the input box's Tag.
-        /// </summary>
         private sealed record IndependentWritingField(
             string Title,
             bool IsRequired,
@@ -84,21 +61,10 @@ namespace welvatia
             IReadOnlyList<string> Options,
             bool IsFirst);
 
-        /// <summary>
-        /// Tag of an option button: the field it fills and the chosen value.
-        /// </summary>
         private sealed record IndependentWritingFieldOption(string Title, string Value);
 
-        /// <summary>
-        /// Tag of an example button: Index picks the example value of every creator, and FieldKey
-        /// or Title names the field that gets focus afterwards.
-        /// </summary>
         private sealed record IndependentWritingExampleSet(string FieldKey, string Title, string Value, int Index);
 
-        /// <summary>
-        /// One editable outline row, bound TwoWay to its Text. Every change of Text raises
-        /// PropertyChanged and then calls the callback given at construction.
-        /// </summary>
         private sealed class IndependentOutlineItem : INotifyPropertyChanged
         {
             private readonly Action _onChanged;
@@ -148,10 +114,6 @@ namespace welvatia
             public string? Title { get; set; }
         }
 
-        /// <summary>
-        /// Root of the templates JSON, the twin of WritingSortRoot: {"writes":[...]}. A payload
-        /// without a "writes" key leaves Writes null.
-        /// </summary>
         private sealed class WritingTemplateRoot
         {
             [JsonPropertyName("writes")]
@@ -175,10 +137,6 @@ namespace welvatia
             [JsonPropertyName("num")]
             public int Num { get; set; }
 
-            /// <summary>
-            /// "step" or "form", ignoring case; anything else is decided from the creators and the
-            /// prompt ids.
-            /// </summary>
             [JsonPropertyName("kind")]
             public string? Kind { get; set; }
 

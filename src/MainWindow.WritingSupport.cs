@@ -17,38 +17,21 @@ namespace welvatia;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// Upper length of the composed writing input and the polish input (the same 3000 as the
-    /// imitation source).
-    /// </summary>
     private const int InputMaxLength = 3000;
     private const int IndependentSummaryMaxLength = 1000;
     private const double FormatBaseLineHeight = 28;
 
-    /// <summary>
-    /// The saved-work category and Home entry of the official-document page. It must differ from
-    /// "公文写作", which is matched beside it.
-    /// </summary>
+    // Must differ from "公文写作", which is matched beside it.
     private const string OfficialDocumentWritingCategory = "AI公文写作";
 
-    /// <summary>
-    /// A streamed text (article, polish, imitation, PPT outline) is given up after this long.
-    /// </summary>
     private static readonly TimeSpan TextGenerationTimeout = TimeSpan.FromMinutes(5);
 
-    /// <summary>
-    /// Uploads and conversions of audio and video of up to 15 minutes take longer than text.
-    /// </summary>
     private static readonly TimeSpan MediaGenerationTimeout = TimeSpan.FromMinutes(30);
 
     private static readonly TimeSpan MinEditorScrollInterval = TimeSpan.FromMilliseconds(100);
 
     private const int ClipboardRetryCount = 3;
 
-    /// <summary>
-    /// Set when the user confirms leaving a page during a generation, so the cancelled run shows
-    /// no timeout message. Each new run clears it.
-    /// </summary>
     private bool _isLeavingPageCancellation;
     private CancellationTokenSource? _imitationCancellationTokenSource;
     private PolishToolMode _activePolishToolMode = PolishToolMode.Polish;
@@ -57,10 +40,7 @@ public partial class MainWindow
     private bool _independentOutlineTitleHooked;
     private bool _returnWritingToolToTools;
 
-    /// <summary>
-    /// The run of the line the step wizard's article stream is writing, or null at the start of
-    /// a line.
-    /// </summary>
+    // The run of the line being streamed; null at the start of a line.
     private Run? _independentWritingResultRuns;
 
     private static bool HasNonWhiteSpaceText([NotNullWhen(true)] string? value)
@@ -68,9 +48,6 @@ public partial class MainWindow
         return !string.IsNullOrWhiteSpace(value);
     }
 
-    /// <summary>
-    /// True when any text, PPT or media job is still running; the user is then told to wait.
-    /// </summary>
     private bool BlockResultActionWhileGenerating()
     {
         if (!IsAnyGenerationRunning())
@@ -82,10 +59,7 @@ public partial class MainWindow
         return true;
     }
 
-    /// <summary>
-    /// True means stay. With nothing running it returns false at once. Otherwise the user
-    /// confirms: Cancel stays, OK cancels every running job quietly and returns false.
-    /// </summary>
+    // True means stay.
     private bool ConfirmLeaveWhileGenerating(string message)
     {
         if (!IsAnyGenerationRunning())
@@ -108,12 +82,10 @@ public partial class MainWindow
         return false;
     }
 
-    /// <summary>
-    /// Finished runs keep their token source, so a running job is recognised by the state each
-    /// flow shows while it runs: its flag, its disabled start button or its loading overlay.
-    /// </summary>
     private bool IsAnyGenerationRunning()
     {
+        // Finished runs keep their token source, so a running job is told by its flag, its disabled
+        // start button or its loading overlay.
         return _isFormWritingGenerating
                || _isAipptGenerating
                || _isAipptWebViewGenerating
@@ -127,10 +99,6 @@ public partial class MainWindow
                || KeywordExtractLoadingOverlay is { Visibility: Visibility.Visible };
     }
 
-    /// <summary>
-    /// Marks the source as cancelled by the user before cancelling it, so its run shows no
-    /// timeout message. A null or already disposed source is ignored.
-    /// </summary>
     private void CancelCancellationTokenSource(CancellationTokenSource? source)
     {
         if (source == null)
@@ -153,21 +121,15 @@ public partial class MainWindow
         return new CancellationTokenSource(timeout);
     }
 
-    /// <summary>
-    /// Only a source that has actually been cancelled, by its own timeout rather than by the user
-    /// or by leaving the page, gets the timeout message. A catch block may read a field that
-    /// already holds the next run's fresh source; that source is not cancelled and stays silent.
-    /// </summary>
     private bool ShouldShowTimeoutMessage(CancellationTokenSource? source)
     {
+        // Only a source cancelled by its own timeout gets the message. A catch block may read a
+        // field that already holds the next run's fresh source; that one is not cancelled.
         return source is { IsCancellationRequested: true }
                && !_isLeavingPageCancellation
                && !_userCancelledSources.TryGetValue(source, out _);
     }
 
-    /// <summary>
-    /// The whole document as XAML text, stored with saved works and compared with string.Equals.
-    /// </summary>
     private static string GetEditorRichText(RichTextBox editor)
     {
         var range = new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd);
@@ -176,10 +138,6 @@ public partial class MainWindow
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
-    /// <summary>
-    /// Loads XAML text saved by GetEditorRichText into the editor. Blank or unreadable text gives
-    /// false, and the caller then shows the plain text instead.
-    /// </summary>
     private static bool TryApplyEditorRichText(RichTextBox editor, string? richText)
     {
         if (string.IsNullOrWhiteSpace(richText))
@@ -200,9 +158,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>
-    /// Copies the editor as RTF, XAML and plain text, so pasting into Word keeps the formatting.
-    /// </summary>
     private async Task CopyEditorAsRichTextAsync(RichTextBox editor, string title)
     {
         var range = new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd);
@@ -240,12 +195,9 @@ public partial class MainWindow
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
-    /// <summary>
-    /// Another program may hold the clipboard open for a moment, so a busy clipboard is tried
-    /// again a few times before the copy is reported as failed.
-    /// </summary>
     private static async Task SetClipboardDataAsync(DataObject data, string title)
     {
+        // Another program may hold the clipboard for a moment, so a busy clipboard is tried again.
         for (var attempt = 1; ; attempt++)
         {
             try
@@ -266,9 +218,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>
-    /// A frozen brush for a colour such as "#F23728".
-    /// </summary>
     private static SolidColorBrush BrushFromHex(string hex)
     {
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
@@ -276,10 +225,6 @@ public partial class MainWindow
         return brush;
     }
 
-    /// <summary>
-    /// Depth-first search of the visual tree below root, for example the ScrollViewer inside a
-    /// RichTextBox's template.
-    /// </summary>
     private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
     {
         var count = VisualTreeHelper.GetChildrenCount(root);
@@ -301,11 +246,6 @@ public partial class MainWindow
         return null;
     }
 
-    /// <summary>
-    /// The element itself or its nearest ancestor of type T. A Run or other content element is
-    /// not a Visual, so its parent is taken from the content tree instead of VisualTreeHelper,
-    /// which would throw for it.
-    /// </summary>
     private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
     {
         DependencyObject? current = child;
@@ -316,6 +256,7 @@ public partial class MainWindow
                 return match;
             }
 
+            // A Run or other content element is not a Visual; VisualTreeHelper would throw for it.
             current = current is Visual or Visual3D
                 ? VisualTreeHelper.GetParent(current)
                 : current is ContentElement contentElement
@@ -326,17 +267,11 @@ public partial class MainWindow
         return null;
     }
 
-    /// <summary>
-    /// Number fields accept typed digits only.
-    /// </summary>
     private void WritingNumberInput_OnPreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         e.Handled = !e.Text.All(char.IsAsciiDigit);
     }
 
-    /// <summary>
-    /// A paste into a number field goes through only when the pasted text is all digits.
-    /// </summary>
     private void WritingNumberInput_OnPaste(object sender, DataObjectPastingEventArgs e)
     {
         var text = e.DataObject.GetDataPresent(DataFormats.UnicodeText)
@@ -348,12 +283,9 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>
-    /// Empties the official-document inputs and the input composed from them. Each box may still
-    /// be null when this runs during start-up.
-    /// </summary>
     private void ClearWritingInput_OnClick(object sender, RoutedEventArgs e)
     {
+        // Each box may still be null when this runs during start-up.
         WritingTopicBox?.Clear();
         WritingOccasionBox?.Clear();
         WritingAudienceBox?.Clear();
