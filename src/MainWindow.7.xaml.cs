@@ -763,9 +763,6 @@ namespace welvatia
             }
         }
 
-        /// <summary>
-        /// Least time between two VIP refreshes that are not forced.
-        /// </summary>
         private static readonly TimeSpan VipStatusRefreshInterval = TimeSpan.FromMinutes(5);
 
         /// <summary>

@@ -16,9 +16,6 @@ namespace welvatia;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// Longest PPT theme; also the page size of the full template list.
-    /// </summary>
     private const int AipptThemeMaxLength = 100;
 
     private CancellationTokenSource? _aipptCancellationTokenSource;
@@ -26,10 +23,6 @@ public partial class MainWindow
     private bool _isAipptGenerating;
     private bool _aipptTemplatesLoaded;
 
-    /// <summary>
-    /// Set when the task page starts building the deck; cleared when the page reports
-    /// {"event":"done"}, when its navigation fails, or when the result view is left.
-    /// </summary>
     private bool _isAipptWebViewGenerating;
 
     private void ShowAipptCreateView() => ShowAipptView(AipptCreateView);
@@ -38,10 +31,6 @@ public partial class MainWindow
 
     private void ShowAipptResultView() => ShowAipptView(AipptResultView);
 
-    /// <summary>
-    /// Shows one of the three AI PPT views. The outline and result views scroll inside the page,
-    /// so the scrolling mode and the page height follow the switch.
-    /// </summary>
     private void ShowAipptView(FrameworkElement view)
     {
         AipptCreateView.Visibility = view == AipptCreateView ? Visibility.Visible : Visibility.Collapsed;
@@ -56,10 +45,6 @@ public partial class MainWindow
         UpdateInternalScrollingPageHeight();
     }
 
-    /// <summary>
-    /// The template categories are built in; their codes are the ones the template list accepts.
-    /// The first one, "全部" (every category), starts selected.
-    /// </summary>
     private void InitializeAipptTemplateCategories()
     {
         _aipptTemplateCategories.Clear();
@@ -74,12 +59,9 @@ public partial class MainWindow
         _selectedAipptTemplateCategoryCode = _aipptTemplateCategories[0].Code;
     }
 
-    /// <summary>
-    /// Binds fresh copies of the categories, as the sample categories do, so the tabs redraw
-    /// their selection.
-    /// </summary>
     private void RenderAipptTemplateCategories()
     {
+        // Fresh copies, as the sample categories do, so the tabs redraw their selection.
         AipptTemplateCategoryItemsControl.ItemsSource = null;
         AipptTemplateCategoryItemsControl.ItemsSource = _aipptTemplateCategories
             .Select(item => new AipptTemplateCategoryItem
@@ -109,10 +91,6 @@ public partial class MainWindow
         _ = LoadAipptTemplatesAsync(forceFullList: true);
     }
 
-    /// <summary>
-    /// Makes the result web view ready once, with its data under the user's local application data.
-    /// Without the WebView2 runtime the user is offered its download and false is returned.
-    /// </summary>
     private async Task<bool> EnsureAipptResultWebViewAsync()
     {
         if (AipptResultWebView.CoreWebView2 is not null)
@@ -163,15 +141,8 @@ public partial class MainWindow
         return true;
     }
 
-    /// <summary>
-    /// Errors of the AI PPT outline read the same as writing errors, sensitive words included.
-    /// </summary>
     private static string FormatAipptSensitiveWordMessage(Exception ex) => FormatWritingErrorMessage(ex);
 
-    /// <summary>
-    /// Appends the task page URL to the AI PPT log beside the crash log, with the session
-    /// (sid) and user id (uid) masked. Logging never fails the task.
-    /// </summary>
     private static void LogAipptWebUrl(string url)
     {
         try
@@ -187,9 +158,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>
-    /// The Tag of the selected ComboBoxItem, or <paramref name="fallback"/> when it is blank.
-    /// </summary>
     private static string GetComboBoxTag(ComboBox comboBox, string fallback)
     {
         var tag = (comboBox.SelectedItem as ComboBoxItem)?.Tag as string;

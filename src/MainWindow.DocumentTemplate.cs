@@ -19,19 +19,11 @@ public partial class MainWindow
     private bool _documentTemplatesLoadingFromApi;
     private bool _materialResourcesLoadedFromApi;
 
-    /// <summary>
-    /// Default name of a downloaded file: the cleaned title, or <paramref name="fallbackName"/>
-    /// when the title is blank, plus the extension.
-    /// </summary>
     private static string BuildDownloadFileName(string? title, string fallbackName, string extension)
     {
         return (string.IsNullOrWhiteSpace(title) ? fallbackName : SanitizeFileName(title)) + extension;
     }
 
-    /// <summary>
-    /// Replaces the characters a file name cannot hold with "_" and keeps at most 60 characters;
-    /// a blank name becomes "文档".
-    /// </summary>
     private static string SanitizeFileName(string? name)
     {
         var cleaned = Utils.DocxExportHelper.SanitizeFileName(name);

@@ -9,41 +9,24 @@ namespace welvatia;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// A click handled later than this after the last mouse or key input was queued while the UI
-    /// thread was busy, and is dropped.
-    /// </summary>
+    // A click handled this long after the last input was queued while the UI thread was busy,
+    // and is dropped.
     private const int StaleNavigationClickMilliseconds = 1000;
 
     private static readonly Brush PrimaryNavActiveBrush = BrushFromHex("#F23728");
     private static readonly Brush PrimaryNavInactiveBrush = BrushFromHex("#4A5871");
 
-    /// <summary>
-    /// Keyed by the nav keys (Home, SavedWorksWritingCategory, Example, Template, Material, Tools,
-    /// Works); the constructor fills them from the named XAML controls.
-    /// </summary>
     private Dictionary<string, Button> _primaryNavButtons = new();
     private Dictionary<string, TextBlock> _primaryNavTexts = new();
     private Dictionary<string, Image> _primaryNavIcons = new();
     private Dictionary<string, string> _primaryNavDefaultIcons = new();
     private Dictionary<string, string> _primaryNavSelectedIcons = new();
 
-    /// <summary>
-    /// Page key to its panel in MainContentPanel; exactly one panel is visible at a time.
-    /// </summary>
     private Dictionary<string, FrameworkElement> _pagePanels = new();
 
-    /// <summary>
-    /// Environment.TickCount-based time of the latest mouse or key input seen by the window.
-    /// </summary>
     private int _lastUserInputTimestamp;
     private bool _internalScrollingPageHeightUpdatePending;
 
-    /// <summary>
-    /// Shows the page panel of <paramref name="pageKey"/> and collapses the others, then
-    /// highlights the nav entry <paramref name="activeNavOverride"/>, or the one of the page key
-    /// when no override is given. A key without a panel leaves the view as it is.
-    /// </summary>
     private void SetActivePrimaryNav(string pageKey, string? activeNavOverride = null)
     {
         if (!_pagePanels.TryGetValue(pageKey, out var activePanel))
@@ -82,18 +65,11 @@ public partial class MainWindow
         ScheduleInternalScrollingPageHeightUpdate();
     }
 
-    /// <summary>
-    /// True when the click being handled came in long after the latest user input, i.e. it was
-    /// queued while the UI thread was blocked and the user has moved on since.
-    /// </summary>
     private bool IsStaleNavigationClick()
     {
         return unchecked(Environment.TickCount - _lastUserInputTimestamp) > StaleNavigationClickMilliseconds;
     }
 
-    /// <summary>
-    /// Records the input time of every mouse and key event the window sees, handled or not.
-    /// </summary>
     private void TrackUserInputTimestamp()
     {
         _lastUserInputTimestamp = Environment.TickCount;
@@ -108,10 +84,6 @@ public partial class MainWindow
         _lastUserInputTimestamp = e.Timestamp;
     }
 
-    /// <summary>
-    /// Runs the page height and scrolling mode update once after layout, however many times it
-    /// is asked for before then.
-    /// </summary>
     private void ScheduleInternalScrollingPageHeightUpdate()
     {
         if (_internalScrollingPageHeightUpdatePending)

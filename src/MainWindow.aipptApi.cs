@@ -262,9 +262,6 @@ namespace welvatia
             return false;
         }
 
-        /// <summary>
-        /// Shown instead of the server text when a non-VIP user hits a usage limit; OK opens VIP.
-        /// </summary>
         private const string UsageLimitOpenVipMessage = "今日免费次数已用完，开通会员即可继续使用。";
 
         private bool OpenVipOrOilPackageByCurrentStatus(string message, string title)
