@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Text;
 using welvatia.Models;
 
 namespace welvatia.Services;
@@ -11,11 +9,6 @@ namespace welvatia.Services;
 /// </summary>
 public sealed class VipService
 {
-    /// <summary>
-    /// Key of the order signature (placeholder, like the other YOUR_* values).
-    /// </summary>
-    private const string SignKey = "YOUR_SIGN_KEY";
-
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>
@@ -70,22 +63,13 @@ public sealed class VipService
     }
 
     /// <summary>
-    /// Places a signed order and returns the payment URL to show as a QR. <paramref name="payCode"/>
+    /// Places an order and returns the payment URL to show as a QR. <paramref name="payCode"/>
     /// is "ALI_QR" or "WX_NATIVE"; <paramref name="couponId"/> is empty when no coupon applies.
     /// </summary>
     public async Task<PaymentQrResult> CreatePaymentQrAsync(VipProductItem product, string payCode, string couponId)
     {
-        var fields = new SortedDictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["productId"] = product.ProductId,
-            ["payCode"] = payCode,
-            ["couponId"] = couponId ?? string.Empty,
-            ["ts"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()
-        };
-        fields["sign"] = Sign(fields);
-
         using var timeout = new CancellationTokenSource(RequestTimeout);
-        var data = await ApiClient.PostAsync("api/vip/pay-qr", fields, timeout.Token, PaymentError);
+        var data = await ApiClient.PostAsync("api/vip/pay-qr", new { productId = product.ProductId, payCode, couponId = couponId ?? string.Empty }, timeout.Token, PaymentError);
         var content = ApiClient.ReadString(data, "content");
         if (string.IsNullOrWhiteSpace(content))
         {
@@ -120,15 +104,6 @@ public sealed class VipService
         using var timeout = new CancellationTokenSource(RequestTimeout);
         var data = await ApiClient.PostAsync<ApiList<ProductData>>("api/vip/products", new { type = productType }, timeout.Token, PaymentError);
         return data?.List ?? [];
-    }
-
-    /// <summary>
-    /// Lowercase hex HMAC-SHA256 of the fields as "k=v" pairs in key order, joined with '&amp;'.
-    /// </summary>
-    private static string Sign(SortedDictionary<string, string> fields)
-    {
-        var text = string.Join("&", fields.Select(pair => pair.Key + "=" + pair.Value));
-        return Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(SignKey), Encoding.UTF8.GetBytes(text)));
     }
 
     private static Exception PaymentError(int code, string businessCode, string message) =>

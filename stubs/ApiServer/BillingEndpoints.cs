@@ -2,15 +2,11 @@
 // Nothing is ever paid: orders stay pending, and VIP status is "0" unless a test's own call POST /__test/vip sets it.
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace welvatia.Stub;
 
 public static class BillingEndpoints
 {
-    /// <summary>Same placeholder key as the client's order signature.</summary>
-    private const string SignKey = "YOUR_SIGN_KEY";
     private const decimal CouponAmount = 50;
     private const int SignUpPoints = 100;
     private const int VipMonthPoints = 300;
@@ -64,16 +60,6 @@ public static class BillingEndpoints
             }
 
             var body = await StubServer.BodyAsync(request);
-            var signed = string.Join("&", body.EnumerateObject()
-                .Where(field => field.Name != "sign")
-                .OrderBy(field => field.Name, StringComparer.Ordinal)
-                .Select(field => field.Name + "=" + body.Str(field.Name)));
-            var sign = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(SignKey), Encoding.UTF8.GetBytes(signed)));
-            if (sign != body.Str("sign"))
-            {
-                return StubServer.Fail(400, "签名校验失败");
-            }
-
             var payCode = body.Str("payCode");
             var product = Products.Values.SelectMany(list => list).FirstOrDefault(item => item.ProductId == body.Str("productId"));
             if (product == null || payCode is not ("ALI_QR" or "WX_NATIVE"))
