@@ -78,8 +78,8 @@ public static class AipptEndpoints
             var category = body.Str("category");
             var matches = Templates.Where(t => category.Length == 0 || t.Category == category).ToList();
             var items = matches.Skip((page - 1) * size).Take(size)
-                .Select(t => new { id = t.Id, fileName = t.FileName, categoryCode = t.Category });
-            return StubServer.Ok(new { items, total = matches.Count });
+                .Select(t => new { id = t.Id, fileName = t.FileName });
+            return StubServer.Ok(new { items });
         });
 
         app.MapGet("/api/aippt/task", (string? outlineId, string? templateId, string? name, string? presenter) =>

@@ -1,5 +1,4 @@
 // Stand-in for the backend's app version and update, gray flags, contact QR and feedback.
-// Gray flags come from the settings section Gray (e.g. Gray:NewEditor=true).
 // The newest version and whether it is forced come from the settings Update:Version and
 // Update:IsForced (a test may change them with POST /__test/update); without Update:Version the
 // caller's own version is answered, so there is no update. The package bytes are made from the
@@ -37,11 +36,7 @@ public static class AppEndpoints
                 Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat($"welvatia setup {version}\n", 4096))),
                 "application/octet-stream"));
 
-        app.MapPost("/api/app/gray", () => StubServer.Ok(new
-        {
-            flags = app.Configuration.GetSection("Gray").GetChildren()
-                .ToDictionary(flag => flag.Key, flag => bool.TryParse(flag.Value, out var on) && on)
-        }));
+        app.MapPost("/api/app/gray", () => StubServer.Ok(new { flags = new { } }));
 
         app.MapGet("/api/app/contact-qr.png", (HttpRequest request) =>
             Results.Bytes(PngByteQRCodeHelper.GetQRCode(Url(request, "/contact"), QRCodeGenerator.ECCLevel.M, 8), "image/png"));

@@ -40,7 +40,7 @@ public static class ContentEndpoints
                 })
                 .Skip((page - 1) * size)
                 .Take(size);
-            return StubServer.Ok(new { items, total = samples.Count });
+            return StubServer.Ok(new { items });
         });
 
         app.MapPost("/api/templates/list", (HttpRequest request) => StubServer.Ok(new

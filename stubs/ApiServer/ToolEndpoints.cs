@@ -126,20 +126,13 @@ public static class ToolEndpoints
         return (fileId, $"{request.Scheme}://{request.Host}/api/files/{fileId}/{Uri.EscapeDataString(name)}");
     }
 
-    /// <summary>
-    /// An uploaded file by id or by its own URL; any other media URL is known by its name only.
-    /// </summary>
+    // An uploaded file by id; a media URL is known by its name only.
     private static (string Name, int Length) Media(string fileId, string mediaUrl)
     {
         if (Uri.TryCreate(mediaUrl, UriKind.Absolute, out var uri))
         {
             var segments = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            if (segments is not [.., "files", var id, _])
-            {
-                return (Uri.UnescapeDataString(segments.LastOrDefault() ?? uri.Host), 0);
-            }
-
-            fileId = id;
+            return (Uri.UnescapeDataString(segments.LastOrDefault() ?? uri.Host), 0);
         }
 
         return Files.TryGetValue(fileId, out var file) ? (file.Name, file.Bytes.Length) : (string.Empty, 0);
