@@ -23,7 +23,7 @@ public static class KeywordEndpoints
         {
             if (string.IsNullOrEmpty(client_id) || string.IsNullOrEmpty(client_secret) || grant_type != "client_credentials")
             {
-                return Results.Json(new { error = "invalid_client", error_description = "unknown client" }, statusCode: 401);
+                return Results.Json(new { error = "invalid_client", error_description = "未知的客户端" }, statusCode: 401);
             }
 
             var token = Guid.NewGuid().ToString("N");
@@ -35,7 +35,7 @@ public static class KeywordEndpoints
         {
             if (access_token is null || !Tokens.ContainsKey(access_token))
             {
-                return Results.Json(new { error_code = 110, error_msg = "Access token invalid or no longer valid" });
+                return Results.Json(new { error_code = 110, error_msg = "访问令牌无效或已过期" });
             }
 
             var body = await StubServer.BodyAsync(request);

@@ -120,7 +120,7 @@ public static class SignInEndpoints
             var body = await StubServer.BodyAsync(request);
             return scenes.TryUpdate(body.Str("senceId"), body.Str("phone"), string.Empty)
                 ? StubServer.Ok()
-                : StubServer.Fail(1, "no pending scene");
+                : StubServer.Fail(1, "没有待确认的二维码");
         });
     }
 }
