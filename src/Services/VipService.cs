@@ -3,26 +3,16 @@ using welvatia.Models;
 
 namespace welvatia.Services;
 
-/// <summary>
-/// Billing calls of the VIP window: the plan lists, the new-user coupon and the payment QR of an
-/// order. Server errors are thrown as <see cref="VipPaymentException"/> with the server's message.
-/// </summary>
 public sealed class VipService
 {
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
 
-    /// <summary>
-    /// Loaded (or in-flight) plan lists per product type, shared by every window of the process.
-    /// </summary>
     private static readonly ConcurrentDictionary<string, Task<IReadOnlyList<ProductData>>> ProductCache = new();
 
     public sealed record PaymentQrResult(string Content, bool IsSubscription, string OrderNo);
 
     private sealed record ProductData(string ProductId, string ProductName, string Title, string RealPrice, string? Duration, string IsSubscribe);
 
-    /// <summary>
-    /// Loads both plan lists in the background at startup; errors are swallowed.
-    /// </summary>
     public static async Task PreloadProductsAsync()
     {
         try
@@ -34,13 +24,10 @@ public sealed class VipService
         }
     }
 
-    /// <summary>
-    /// Plans of a type ("101" membership, "103" oil package). The list is cached, but every call hands
-    /// out new items, because the window marks selection and price on them and compares by reference.
-    /// </summary>
     public async Task<IReadOnlyList<VipProductItem>> GetProductsAsync(string productType)
     {
         var products = await LoadProductsAsync(productType);
+        // New items on every call: the window marks selection and price on them and compares by reference.
         return products.Select(product => new VipProductItem
         {
             ProductId = product.ProductId ?? string.Empty,
@@ -52,9 +39,6 @@ public sealed class VipService
         }).ToList();
     }
 
-    /// <summary>
-    /// The new-user coupon, or null when the server offers none.
-    /// </summary>
     public async Task<VipCouponInfo?> GetCouponInfoAsync()
     {
         using var timeout = new CancellationTokenSource(RequestTimeout);
@@ -62,10 +46,6 @@ public sealed class VipService
         return string.IsNullOrWhiteSpace(coupon?.Id) ? null : coupon;
     }
 
-    /// <summary>
-    /// Places an order and returns the payment URL to show as a QR. <paramref name="payCode"/>
-    /// is "ALI_QR" or "WX_NATIVE"; <paramref name="couponId"/> is empty when no coupon applies.
-    /// </summary>
     public async Task<PaymentQrResult> CreatePaymentQrAsync(VipProductItem product, string payCode, string couponId)
     {
         using var timeout = new CancellationTokenSource(RequestTimeout);
@@ -82,9 +62,6 @@ public sealed class VipService
             ApiClient.ReadString(data, "orderNo"));
     }
 
-    /// <summary>
-    /// A failed load is dropped from the cache, so the next call asks the server again.
-    /// </summary>
     private static async Task<IReadOnlyList<ProductData>> LoadProductsAsync(string productType)
     {
         var task = ProductCache.GetOrAdd(productType, FetchProductsAsync);

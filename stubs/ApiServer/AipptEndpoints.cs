@@ -1,5 +1,4 @@
 // Stand-in for the backend's AI PPT (outline stream, outline edit, templates, task page).
-// The outline is made from the posted theme; outlines are kept in memory per outline id.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -8,7 +7,7 @@ namespace welvatia.Stub;
 
 public static class AipptEndpoints
 {
-    /// <summary>Template categories (code, name); the client's built-in tabs use the same codes.</summary>
+    // The client's built-in category tabs use the same codes.
     private static readonly (string Code, string Name)[] Categories =
     [
         ("business", "商务"),
@@ -108,7 +107,6 @@ public static class AipptEndpoints
         });
     }
 
-    /// <summary>An outline of the theme: a title (level 1), three sections (2), two points each (3).</summary>
     private static string BuildOutline(string theme)
     {
         var sections = new[]

@@ -1,8 +1,4 @@
 // Stand-in for the backend's app version and update, gray flags, contact QR and feedback.
-// The newest version and whether it is forced come from the settings Update:Version and
-// Update:IsForced (a test may change them with POST /__test/update); without Update:Version the
-// caller's own version is answered, so there is no update. The package bytes are made from the
-// version. Feedback images and reports are kept in memory.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;

@@ -1,5 +1,4 @@
-// Stand-in for the backend's billing and user rights (products, coupon, payment QR, orders, VIP status, points).
-// Nothing is ever paid: orders stay pending, and VIP status is "0" unless a test's own call POST /__test/vip sets it.
+// Stand-in for the backend's billing and user rights; nothing is ever paid.
 using System.Collections.Concurrent;
 using System.Globalization;
 
@@ -151,7 +150,7 @@ public static class BillingEndpoints
             }
         });
 
-        // Test-only hook: the one way membership changes, since nothing here is ever paid.
+        // Test only: the one way VIP status changes.
         app.MapPost("/__test/vip", async (HttpRequest request) =>
         {
             var body = await StubServer.BodyAsync(request);

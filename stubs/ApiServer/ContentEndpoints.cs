@@ -1,7 +1,4 @@
-// Stand-in for the backend's catalogs (sample articles, document templates, materials), read from
-// content.json. A template download is a .docx built from the template's text with
-// DocumentFormat.OpenXml, its preview pages are PNGs drawn from the same text, and a material
-// download is a .zip of the package's files.
+// Stand-in for the backend's catalogs (sample articles, document templates, materials) in content.json.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;
@@ -119,7 +116,6 @@ public static class ContentEndpoints
     private static int PreviewPageCount(TemplateEntry template) =>
         Math.Max(1, (template.Paragraphs.Count + PreviewParagraphsPerPage - 1) / PreviewParagraphsPerPage);
 
-    /// <summary>The first paragraph is the centred bold heading; the rest are body paragraphs.</summary>
     private static byte[] BuildDocx(IReadOnlyList<string> paragraphs)
     {
         using var stream = new MemoryStream();
@@ -145,10 +141,7 @@ public static class ContentEndpoints
         return stream.ToArray();
     }
 
-    /// <summary>
-    /// Draws one A4-shaped preview page: the heading as a red bar over a red rule, each body
-    /// paragraph as grey line bars as long as its text.
-    /// </summary>
+    // An A4-shaped page: the heading as a red bar over a red rule, each paragraph as grey line bars.
     private static byte[] BuildPreviewPng(IReadOnlyList<string> paragraphs, int page)
     {
         const int width = 210, height = 297, margin = 24, charWidth = 6, charsPerLine = (width - 2 * margin) / charWidth;

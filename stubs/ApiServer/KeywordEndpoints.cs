@@ -1,6 +1,4 @@
-// Stand-in for the outside keyword-extraction service, answered in the shapes that
-// KeywordExtractionService reads. Keywords are extracted for real from the posted text with
-// jieba.NET's TF-IDF extractor.
+// Stand-in for the outside keyword-extraction service (keywords by jieba.NET's TF-IDF).
 using System.Collections.Concurrent;
 using System.Text.Json;
 using JiebaNet.Analyser;

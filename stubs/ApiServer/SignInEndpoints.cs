@@ -1,8 +1,4 @@
 // Stand-in for the backend's sign-in (SMS, WeChat, app-scan QR, guest).
-// Accounts are keyed by phone (SMS, app scan) or WeChat code, guests by device id (X-Df). The SMS
-// code is made per phone and checked at login; an app-scan QR stays pending until a test confirms
-// it (POST /__test/app-scan/confirm). A login that carries a guestId moves that guest's VIP entry
-// to the account.
 using System.Collections.Concurrent;
 
 namespace welvatia.Stub;
@@ -114,7 +110,7 @@ public static class SignInEndpoints
             return StubServer.Ok(User(guestId, string.Empty, string.Empty, guestId));
         });
 
-        // Test-only: the phone app scans and confirms the QR.
+        // Test only: the phone app scans and confirms the QR.
         app.MapPost("/__test/app-scan/confirm", async (HttpRequest request) =>
         {
             var body = await StubServer.BodyAsync(request);

@@ -1,7 +1,4 @@
 // Stand-in for the backend's speech-to-text, short-video link, document and video conversion.
-// Uploads are kept in memory. A transcript is computed from the media's name and size (one
-// [mm:ss]-stamped segment per 10 s, at an assumed 16 kB per second). A conversion is plain: the
-// upload is stored again under the scene's or format's output extension and offered for download.
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.StaticFiles;
 
@@ -12,7 +9,7 @@ public static class ToolEndpoints
     private const int BytesPerSecond = 16_000;
     private const int SegmentSeconds = 10;
 
-    /// <summary>Conversions answer a used-up daily limit with code 400, as the client expects.</summary>
+    // The client expects a used-up daily limit of a conversion as code 400.
     private const int ConversionLimitCode = 400;
 
     private static readonly ConcurrentDictionary<string, (string Name, byte[] Bytes)> Files = new();

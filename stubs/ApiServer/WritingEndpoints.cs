@@ -1,6 +1,4 @@
 // Stand-in for the backend's AI text (writing, polish, rewrite, proofread, imitation).
-// Every reply is computed from the request and streamed in several SSE chunks; a non-VIP user past
-// the daily count gets the usage-limit error instead.
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -36,10 +34,6 @@ public static class WritingEndpoints
             await StubServer.StreamAsync(context.Response, StubServer.Chunk(write(body), ChunkSize), ct);
         });
 
-    /// <summary>
-    /// Prompt 223 writes a summary, 222 an outline (one numbered item per line), anything else an
-    /// article. Conditions come as a list, or as a key/value map ("key：value").
-    /// </summary>
     private static string Generate(JsonElement body)
     {
         var conditions = new List<string>();
@@ -81,17 +75,14 @@ public static class WritingEndpoints
     private static List<string> Sentences(string text) =>
         Regex.Split(text.Trim(), "(?<=[。！？!?；;])(?![。！？!?；;])").Select(part => part.Trim()).Where(part => part.Length > 0).ToList();
 
-    /// <summary>Links up to <paramref name="intensity"/> sentences to the one before with a connective.</summary>
     private static string Polish(string text, int intensity) =>
         string.Concat(Sentences(text).Select((sentence, i) =>
             i > 0 && i <= intensity ? Connectives[(i - 1) % Connectives.Length] + sentence : sentence));
 
-    /// <summary>Reverses the sentence order; intensity 3 and above also drops the first clause of each.</summary>
     private static string Rewrite(string text, int intensity) =>
         string.Concat(Sentences(text).AsEnumerable().Reverse().Select(sentence =>
             intensity >= 3 && sentence.IndexOf('，') is > 0 and var comma && comma < sentence.Length - 2 ? sentence[(comma + 1)..] : sentence));
 
-    /// <summary>Turns half-width punctuation full-width and collapses repeats, saying how many it changed.</summary>
     private static string Proofread(string text)
     {
         var changes = 0;
@@ -104,7 +95,6 @@ public static class WritingEndpoints
         return $"校对完成，共修改{changes}处。\n{fixedText}";
     }
 
-    /// <summary>Keeps each source sentence's shape and puts the theme in place of its first clause.</summary>
     private static string Imitate(string theme, string source) =>
         string.Concat(Sentences(source).Take(6).Select(sentence =>
             sentence.IndexOf('，') is > 0 and var comma ? theme + sentence[comma..] : $"{theme}，{sentence}"));
