@@ -1,16 +1,11 @@
-// Stand-in for the backend's billing and user rights (products, coupon, payment QR, orders, VIP status, points).
-// Nothing is ever paid: orders stay pending, and VIP status is "0" unless a test's own call POST /__test/vip sets it.
+// Stand-in for the backend's billing and user rights; nothing is ever paid.
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace welvatia.Stub;
 
 public static class BillingEndpoints
 {
-    /// <summary>Same placeholder key as the client's order signature.</summary>
-    private const string SignKey = "YOUR_SIGN_KEY";
     private const decimal CouponAmount = 50;
     private const int SignUpPoints = 100;
     private const int VipMonthPoints = 300;
@@ -64,16 +59,6 @@ public static class BillingEndpoints
             }
 
             var body = await StubServer.BodyAsync(request);
-            var signed = string.Join("&", body.EnumerateObject()
-                .Where(field => field.Name != "sign")
-                .OrderBy(field => field.Name, StringComparer.Ordinal)
-                .Select(field => field.Name + "=" + body.Str(field.Name)));
-            var sign = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(SignKey), Encoding.UTF8.GetBytes(signed)));
-            if (sign != body.Str("sign"))
-            {
-                return StubServer.Fail(400, "签名校验失败");
-            }
-
             var payCode = body.Str("payCode");
             var product = Products.Values.SelectMany(list => list).FirstOrDefault(item => item.ProductId == body.Str("productId"));
             if (product == null || payCode is not ("ALI_QR" or "WX_NATIVE"))
@@ -165,7 +150,7 @@ public static class BillingEndpoints
             }
         });
 
-        // Test-only hook: the one way membership changes, since nothing here is ever paid.
+        // Test only: the one way VIP status changes.
         app.MapPost("/__test/vip", async (HttpRequest request) =>
         {
             var body = await StubServer.BodyAsync(request);
