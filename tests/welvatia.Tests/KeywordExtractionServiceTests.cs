@@ -33,7 +33,7 @@ public class KeywordExtractionServiceTests
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => new KeywordExtractionService().ExtractKeywordsAsync("任意文本"));
-        Assert.Equal("Access token invalid or no longer valid", error.Message);
+        Assert.Equal("访问令牌无效或已过期", error.Message);
         new UserSession().Save();
     }
 
