@@ -33,13 +33,12 @@ public sealed partial class GwWritingStreamService
 
             if (renderMarkup && getCurrentRun() is null)
             {
-                lineStart.Append(segment);
-                if (lineStart.ToString().TrimStart('#', ' ', '\t', '　').Length == 0)
+                segment = lineStart.Append(segment).ToString();
+                if (segment.TrimStart('#', ' ', '\t', '　').Length == 0)
                 {
                     return;
                 }
 
-                segment = lineStart.ToString();
                 lineStart.Clear();
             }
 
