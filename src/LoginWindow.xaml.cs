@@ -218,6 +218,11 @@ public partial class LoginWindow : Window
             return;
         }
 
+        if (tab != WeChatLoginTab)
+        {
+            _weChatExpireTimer.Stop();
+        }
+
         switch (tab.Header?.ToString())
         {
             case "微信登录":
@@ -230,6 +235,7 @@ public partial class LoginWindow : Window
                 StatusTextBlock.Visibility = Visibility.Visible;
                 _appScanPollTimer.Stop();
                 _appScanExpireTimer.Stop();
+                _appScanSceneId = string.Empty;
                 StatusTextBlock.Text = string.Empty;
                 break;
         }
