@@ -47,7 +47,7 @@ namespace welvatia
             // Where several local items share a title, the first one's icon is kept.
             var localIconMap = _materialResourceCategories
                 .SelectMany(category => category.Items)
-                .GroupBy(item => item.Title)
+                .GroupBy(item => item.Title, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First().Icon, StringComparer.OrdinalIgnoreCase);
             _materialResourceCategories.Clear();
             foreach (var remoteCategory in remoteCategories)
@@ -136,6 +136,11 @@ namespace welvatia
                     .SelectMany(category => category.Items)
                     .Where(item => item.Title.Contains(_materialSearchText, StringComparison.OrdinalIgnoreCase) ||
                                    item.CategoryName.Contains(_materialSearchText, StringComparison.OrdinalIgnoreCase));
+            }
+
+            foreach (var item in _materialResources)
+            {
+                item.IsSelected = false;
             }
 
             _materialResources.Clear();

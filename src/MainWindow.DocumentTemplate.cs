@@ -316,7 +316,7 @@ public partial class MainWindow
         // If the service returns duplicate titles, the first occurrence is used. Later lookups
         // ignore case.
         var remoteByTitle = remoteTemplates
-            .GroupBy(item => item.Title)
+            .GroupBy(item => item.Title ?? string.Empty, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
         // Items are updated in place, so any list already holding these instances (such as
