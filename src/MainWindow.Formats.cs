@@ -55,6 +55,7 @@ public partial class MainWindow
                 ? await _formatConversionService.ConvertDocumentAsync(documentConvertScene, _selectedFormatConvertFilePath, progress, _formatConvertCancellationTokenSource.Token)
                 : await _formatConversionService.ConvertVideoAsync(_selectedFormatConvertFilePath, _selectedVideoOutputFormat, progress, _formatConvertCancellationTokenSource.Token);
             // The export button later downloads from this stored URL.
+            _formatConvertCancellationTokenSource.CancelAfter(Timeout.Infinite);
             _formatConvertResultUrl = resultUrl;
             FormatConvertResultUrlText.Text = _formatConvertResultUrl;
             FormatConvertNoteText.Visibility = Visibility.Collapsed;
