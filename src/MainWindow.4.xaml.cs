@@ -275,6 +275,7 @@ namespace welvatia
             CancelCancellationTokenSource(_aipptCancellationTokenSource);
             CancelCancellationTokenSource(_voiceToTextCancellationTokenSource);
             CancelCancellationTokenSource(_imitationCancellationTokenSource);
+            CancelCancellationTokenSource(_copyExtractCancellationTokenSource);
             Close();
         }
 
@@ -643,8 +644,8 @@ namespace welvatia
         private void OpenKeywordExtractTool()
         {
             ResetKeywordExtractWorkspace();
-            KeywordExtractInputTextBox.Focus();
             SetActivePrimaryNav("KeywordExtract", "Tools");
+            KeywordExtractInputTextBox.Focus();
         }
 
         private void ResetKeywordExtractWorkspace()

@@ -817,7 +817,7 @@ public partial class MainWindow
         // gives 120.
         Border inputBorder = new()
         {
-            MinHeight = Math.Max(42, field.InputHeight),
+            MinHeight = Math.Min(Math.Max(42, field.InputHeight), 240),
             MaxHeight = Math.Min(Math.Max(42, field.InputHeight), 240),
             BorderBrush = BrushFromHex("#DDE5F1"),
             BorderThickness = new Thickness(1),

@@ -103,6 +103,7 @@ public partial class VipWindow : Window
             {
                 if (_selectedType == "103")
                 {
+                    SetTab("103");
                     PayStatusTextBlock.Text = "加油包加载失败，请稍后重试";
                 }
             }
