@@ -23,7 +23,7 @@ public partial class LoginWindow : Window
     private bool _weChatOAuthCompleting;
     private string _appScanSceneId = string.Empty;
     private string _weChatTicket = string.Empty;
-    private string _weChatSenceId = string.Empty;
+    private string _weChatSceneId = string.Empty;
 
     public LoginWindow(bool isGuestBinding = false)
     {
@@ -325,7 +325,7 @@ public partial class LoginWindow : Window
 
     private async void WeChatPollTimer_OnTick(object? sender, EventArgs e)
     {
-        var result = await _loginService.QueryWeChatQrLoginAsync(_weChatSenceId);
+        var result = await _loginService.QueryWeChatQrLoginAsync(_weChatSceneId);
         if (result == null)
         {
             return;
@@ -343,7 +343,7 @@ public partial class LoginWindow : Window
             _appScanPollTimer.Stop();
             _appScanExpireTimer.Stop();
             var qr = await _loginService.CreateAppScanQrAsync();
-            _appScanSceneId = qr.SenceId;
+            _appScanSceneId = qr.SceneId;
             if (string.IsNullOrWhiteSpace(_appScanSceneId) || string.IsNullOrWhiteSpace(qr.CodeUrl))
             {
                 throw new InvalidOperationException("APP扫码登录接口未返回二维码。");

@@ -43,19 +43,19 @@ public partial class MainWindow
 
         HomeSampleGrid.Children.Clear();
 
-        var entryIndex = 137;
+        var iconNumber = 137;
         foreach (var category in _sampleCategories.Take(11))
         {
             HomeSampleGrid.Children.Add(CreateHomeDocEntryButton(
                 category.Name,
-                $"Assets/Home/Group {entryIndex}.png",
+                $"Assets/Home/Group {iconNumber}.png",
                 category,
                 HomeSampleEntry_OnClick));
 
             // Cycles icons 137 through 147, which is eleven files. With Take(11), each entry gets
             // its own icon: entry 1 gets 137 and entry 11 gets 147. Icon 148 is kept for the
             // trailing "more" button.
-            entryIndex = entryIndex >= 147 ? 137 : entryIndex + 1;
+            iconNumber = iconNumber >= 147 ? 137 : iconNumber + 1;
         }
 
         // The "more" button always comes last and carries a null tag, so it is told apart from
@@ -76,16 +76,16 @@ public partial class MainWindow
             .Take(11)
             .ToList();
 
-        var entryIndex = 137;
+        var iconNumber = 137;
         foreach (var template in templates)
         {
             HomeTemplateGrid.Children.Add(CreateHomeDocEntryButton(
                 template.Title,
-                $"Assets/Home/Group {entryIndex}.png",
+                $"Assets/Home/Group {iconNumber}.png",
                 template,
                 HomeTemplateEntry_OnClick));
 
-            entryIndex = entryIndex >= 147 ? 137 : entryIndex + 1;
+            iconNumber = iconNumber >= 147 ? 137 : iconNumber + 1;
         }
 
         HomeTemplateGrid.Children.Add(CreateHomeDocEntryButton("更多", "Assets/Home/Group 148.png", null, MoreTemplatesButton_OnClick));

@@ -530,7 +530,7 @@ public partial class MainWindow
         IndependentWritingResultEditor.Document.Blocks.Add(paragraph);
     }
 
-    private void AppendGaokaoElementInlines(string text)
+    private void AppendIndependentWritingElementInlines(string text)
     {
         if (string.IsNullOrEmpty(text))
         {
@@ -564,7 +564,7 @@ public partial class MainWindow
         UpdateIndependentWritingResultCount();
     }
 
-    private void InsertGaokaoDivider()
+    private void InsertIndependentWritingDivider()
     {
         var blocks = IndependentWritingResultEditor.Document.Blocks;
         blocks.Add(new Paragraph
@@ -636,14 +636,13 @@ public partial class MainWindow
             return;
         }
 
-        // A positive Delta is a wheel turn away from the user, which scrolls up, despite the
-        // variable name.
-        var scrollingDown = e.Delta > 0;
+        // A positive Delta is a wheel turn away from the user, which scrolls up.
+        var scrollingUp = e.Delta > 0;
         var atTop = innerScrollViewer.VerticalOffset <= 0;
         var atBottom = innerScrollViewer.VerticalOffset >= innerScrollViewer.ScrollableHeight;
         // The outer page takes over only when the editor can't move further that way: wheel up at
         // the top, or wheel down at the bottom.
-        var shouldOverTake = (scrollingDown && atTop) || (!scrollingDown && atBottom);
+        var shouldOverTake = (scrollingUp && atTop) || (!scrollingUp && atBottom);
 
         if (shouldOverTake)
         {

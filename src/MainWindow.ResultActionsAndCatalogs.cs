@@ -680,7 +680,7 @@ public partial class MainWindow : Window
                 // caller fills them.
                 if (_writingTemplates.Count == 0)
                 {
-                    _writingTemplates.AddRange(LoadWritingTemplatesFromTextFallbackText(BuiltInWritingTemplatesJson));
+                    _writingTemplates.AddRange(LoadWritingTemplatesFromFallbackText(BuiltInWritingTemplatesJson));
                     LogWritingCatalog("TEMPLATE_EMPTY_FALLBACK_LOAD", $"Loaded fallback templates count={_writingTemplates.Count}");
                 }
 
@@ -688,7 +688,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 LogWritingCatalog("WRITE_LOAD_ERROR", ex.ToString());
-                _writingTemplates.AddRange(LoadWritingTemplatesFromTextFallbackText(BuiltInWritingTemplatesJson));
+                _writingTemplates.AddRange(LoadWritingTemplatesFromFallbackText(BuiltInWritingTemplatesJson));
                 LogWritingCatalog("TEMPLATE_FALLBACK_LOAD", $"Loaded fallback templates count={_writingTemplates.Count}");
             }
         }

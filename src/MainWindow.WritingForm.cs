@@ -12,7 +12,7 @@ namespace welvatia;
 
 public partial class MainWindow
 {
-    private void BuildGwWritingInputFromLegacyBoxes()
+    private void BuildGwWritingInputFromBoxes()
     {
         if (GwWritingInputBox is null)
         {
@@ -503,7 +503,7 @@ public partial class MainWindow
 
         // The composed input is rebuilt from the individual boxes before it is read, so it
         // reflects their current text.
-        BuildGwWritingInputFromLegacyBoxes();
+        BuildGwWritingInputFromBoxes();
         var inputContent = GwWritingInputBox.Text?.Trim();
         if (!HasNonWhiteSpaceText(inputContent))
         {

@@ -41,7 +41,7 @@ public partial class MainWindow
     private bool _returnWritingToolToTools;
 
     // The run of the line being streamed; null at the start of a line.
-    private Run? _independentWritingResultRuns;
+    private Run? _independentWritingResultRun;
 
     private static bool HasNonWhiteSpaceText([NotNullWhen(true)] string? value)
     {

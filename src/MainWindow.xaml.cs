@@ -576,10 +576,10 @@ public partial class MainWindow
                 ContentPromptId,
                 conditions,
                 IndependentWritingResultEditor,
-                AppendGaokaoElementInlines,
-                InsertGaokaoDivider,
-                () => _independentWritingResultRuns,
-                run => _independentWritingResultRuns = run,
+                AppendIndependentWritingElementInlines,
+                InsertIndependentWritingDivider,
+                () => _independentWritingResultRun,
+                run => _independentWritingResultRun = run,
                 _ => { },
                 message => SaveGenerationErrorDetails(message, true),
                 true,
@@ -671,8 +671,8 @@ public partial class MainWindow
         // Each outline item gets an even share of IndependentSummaryMaxLength, never below 200. If
         // the max were 1000, 4 items would give 250 each and 8 items would give 125, raised to
         // 200. Math.Max(1, ...) keeps a zero count from dividing by zero.
-        string content = Math.Max(200, IndependentSummaryMaxLength / Math.Max(1, outlineCount)).ToString();
-        return new List<string> { outline, content, summary }.Concat(BuildSummaryConditions(IndependentTitleInputBox.Text.Trim())).ToList();
+        string wordsPerItem = Math.Max(200, IndependentSummaryMaxLength / Math.Max(1, outlineCount)).ToString();
+        return new List<string> { outline, wordsPerItem, summary }.Concat(BuildSummaryConditions(IndependentTitleInputBox.Text.Trim())).ToList();
     }
 
     /// <summary>

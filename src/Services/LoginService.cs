@@ -9,7 +9,7 @@ public sealed record LoginSuccessResult(
     string VipStatus,
     long GuestId);
 
-public sealed record AppScanQrResult(string SenceId, string CodeUrl);
+public sealed record AppScanQrResult(string SceneId, string CodeUrl);
 
 public sealed class LoginService
 {

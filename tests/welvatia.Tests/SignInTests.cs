@@ -33,11 +33,11 @@ public class SignInTests
     public async Task AppScanIsPendingUntilTheScanIsConfirmed()
     {
         var qr = await _service.CreateAppScanQrAsync();
-        Assert.Null(await _service.QueryAppScanLoginAsync(qr.SenceId));
+        Assert.Null(await _service.QueryAppScanLoginAsync(qr.SceneId));
 
         using var confirm = await StubFixture.Http.PostAsJsonAsync(
-            StubFixture.BaseUrl + "__test/app-scan/confirm", new { senceId = qr.SenceId, phone = "13800000003" });
-        var user = await _service.QueryAppScanLoginAsync(qr.SenceId);
+            StubFixture.BaseUrl + "__test/app-scan/confirm", new { senceId = qr.SceneId, phone = "13800000003" });
+        var user = await _service.QueryAppScanLoginAsync(qr.SceneId);
 
         Assert.Equal("13800000003", user!.Telephone);
         Assert.Equal(0, user.GuestId);
