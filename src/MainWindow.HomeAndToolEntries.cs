@@ -34,7 +34,7 @@ namespace welvatia
         private string _independentWritingTemplateTitle = string.Empty;
         private int _independentWritingStep = 1;
 
-        private string _selectedSavedWorksCategory = "All";
+        private string _selectedSavedWorksCategory = SavedWorksAllCategory;
         private string _savedWorkResultCategory = "作品";
         private readonly SavedWorkRepository _savedWorkRepository = new();
         /// <summary>

@@ -348,14 +348,13 @@ namespace welvatia
             var background = backgrounds[index % backgrounds.Length];
 
             // Cards sit four to a row. Every fourth card (index % 4 == 3) gets no right gap, and
-            // the others get a gap whose width, 10, comes from IndependentOutlineMaxCount, so
-            // changing that constant moves the cards. For example, index 5 gets gap 10 and takes
-            // background and accent from slot 5 % 3 = 2.
+            // the others get a gap of 10. For example, index 5 gets gap 10 and takes background
+            // and accent from slot 5 % 3 = 2.
             var button = new Button
             {
                 Tag = template,
                 Style = (Style)FindResource("HeroCardButtonStyle"),
-                Margin = new Thickness(0, 0, index % 4 == 3 ? 0 : IndependentOutlineMaxCount, 12),
+                Margin = new Thickness(0, 0, index % 4 == 3 ? 0 : 10, 12),
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             button.Click += OpenWritingPage_OnClick;

@@ -704,16 +704,16 @@ public partial class MainWindow : Window
     {
         return new[]
         {
-            new WritingTemplateItem("10", "通知", "生成通知、公告、工作安排等常用公文。", "223,222,224", 1, WritingTemplateKind.Step, new[] { "关于召开会议的通知", "关于开展专项工作的通知" }, new[] { "会议", "专项工作" }),
-            new WritingTemplateItem("10", "工作总结", "生成阶段性总结、年度总结、专项工作总结。", "223,222,224", 2, WritingTemplateKind.Step, new[] { "年度工作总结", "专项工作总结" }, new[] { "成效", "问题", "计划" }),
-            new WritingTemplateItem("10", "工作报告", "生成汇报材料、调研报告、情况报告。", "223,222,224", 3, WritingTemplateKind.Step, new[] { "工作汇报", "调研报告", "情况报告" }, new[] { "背景", "措施", "成效" }),
-            new WritingTemplateItem("10", "会议纪要", "根据会议主题和要点生成会议纪要。", "223,222,224", 4, WritingTemplateKind.Step, new[] { "会议纪要" }, new[] { "会议", "议题", "要求" }),
-            new WritingTemplateItem("10", "发言稿", "生成会议发言、表态发言、交流发言。", "223,222,224", 5, WritingTemplateKind.Step, new[] { "会议发言稿", "表态发言稿" }, new[] { "主题", "身份", "场景" }),
-            new WritingTemplateItem("11", "述职报告", "生成个人述职、岗位履职、年度述职材料。", "223,222,224", 1, WritingTemplateKind.Step, new[] { "个人述职报告" }, new[] { "职责", "成绩", "不足" }),
-            new WritingTemplateItem("11", "请假条", "生成规范请假条。", "223,222,224", 2, WritingTemplateKind.Step, new[] { "请假条" }, new[] { "原因", "时间" }),
-            new WritingTemplateItem("12", "朋友圈文案", "生成适合社交媒体发布的文案。", "223,222,224", 1, WritingTemplateKind.Step, new[] { "朋友圈文案" }, new[] { "主题", "风格" }),
-            new WritingTemplateItem("13", "活动策划", "生成活动方案、流程和宣传文案。", "223,222,224", 1, WritingTemplateKind.Step, new[] { "活动策划方案" }, new[] { "主题", "地点", "时间" }),
-            new WritingTemplateItem("14", "作文", "生成作文提纲和范文。", "223,222,224", 1, WritingTemplateKind.Step, new[] { "作文" }, new[] { "主题", "素材" })
+            new WritingTemplateItem("10", "通知", "生成通知、公告、工作安排等常用公文。", DefaultWritingTemplatePromptIds, 1, WritingTemplateKind.Step, new[] { "关于召开会议的通知", "关于开展专项工作的通知" }, new[] { "会议", "专项工作" }),
+            new WritingTemplateItem("10", "工作总结", "生成阶段性总结、年度总结、专项工作总结。", DefaultWritingTemplatePromptIds, 2, WritingTemplateKind.Step, new[] { "年度工作总结", "专项工作总结" }, new[] { "成效", "问题", "计划" }),
+            new WritingTemplateItem("10", "工作报告", "生成汇报材料、调研报告、情况报告。", DefaultWritingTemplatePromptIds, 3, WritingTemplateKind.Step, new[] { "工作汇报", "调研报告", "情况报告" }, new[] { "背景", "措施", "成效" }),
+            new WritingTemplateItem("10", "会议纪要", "根据会议主题和要点生成会议纪要。", DefaultWritingTemplatePromptIds, 4, WritingTemplateKind.Step, new[] { "会议纪要" }, new[] { "会议", "议题", "要求" }),
+            new WritingTemplateItem("10", "发言稿", "生成会议发言、表态发言、交流发言。", DefaultWritingTemplatePromptIds, 5, WritingTemplateKind.Step, new[] { "会议发言稿", "表态发言稿" }, new[] { "主题", "身份", "场景" }),
+            new WritingTemplateItem("11", "述职报告", "生成个人述职、岗位履职、年度述职材料。", DefaultWritingTemplatePromptIds, 1, WritingTemplateKind.Step, new[] { "个人述职报告" }, new[] { "职责", "成绩", "不足" }),
+            new WritingTemplateItem("11", "请假条", "生成规范请假条。", DefaultWritingTemplatePromptIds, 2, WritingTemplateKind.Step, new[] { "请假条" }, new[] { "原因", "时间" }),
+            new WritingTemplateItem("12", "朋友圈文案", "生成适合社交媒体发布的文案。", DefaultWritingTemplatePromptIds, 1, WritingTemplateKind.Step, new[] { "朋友圈文案" }, new[] { "主题", "风格" }),
+            new WritingTemplateItem("13", "活动策划", "生成活动方案、流程和宣传文案。", DefaultWritingTemplatePromptIds, 1, WritingTemplateKind.Step, new[] { "活动策划方案" }, new[] { "主题", "地点", "时间" }),
+            new WritingTemplateItem("14", "作文", "生成作文提纲和范文。", DefaultWritingTemplatePromptIds, 1, WritingTemplateKind.Step, new[] { "作文" }, new[] { "主题", "素材" })
         };
     }
 

@@ -241,8 +241,8 @@ namespace welvatia
 
             if (ImitationSourceCountText is not null)
             {
-                // Shows the source length against 3000 but does not truncate the text.
-                ImitationSourceCountText.Text = $"{ImitationSourceTextBox.Text.Length}/3000";
+                // Shows the source length against InputMaxLength but does not truncate the text.
+                ImitationSourceCountText.Text = $"{ImitationSourceTextBox.Text.Length}/{InputMaxLength}";
             }
         }
 
@@ -656,7 +656,7 @@ namespace welvatia
         /// <summary>
         /// Always appends to the writing editor, whichever page is active.
         /// </summary>
-        private void AddEditorParagraph(string text, bool isBold = false, double fontSize = 15)
+        private void AddEditorParagraph(string text, bool isBold = false, double fontSize = FormatBaseFontSize)
         {
             var paragraph = new Paragraph(new Run(text));
             paragraph.Margin = new Thickness(0, 0, 0, 8);

@@ -675,16 +675,15 @@ namespace welvatia
         }
 
         /// <summary>
-        /// The title is the trimmed text cut to IndependentOutlineMaxCount characters. With a limit
-        /// of 20, a 50-character text gives its first 20 characters, and a 12-character text is
-        /// kept whole.
+        /// The title is the trimmed text cut to 10 characters: a 50-character text gives its first
+        /// 10 characters, and an 8-character text is kept whole.
         /// </summary>
         private static string BuildSavedWorkTitle(string text)
         {
             var trimmed = text.Trim();
-            return trimmed.Length <= IndependentOutlineMaxCount
+            return trimmed.Length <= 10
                 ? trimmed
-                : trimmed[..IndependentOutlineMaxCount];
+                : trimmed[..10];
         }
 
         private static string BuiltInWritingSortJson => DecodeBuiltInWritingJson(BuiltInWritingSortJsonBase64);

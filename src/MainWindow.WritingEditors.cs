@@ -349,7 +349,7 @@ public partial class MainWindow
 
             // The limit applies to the trimmed text and counts UTF-16 chars. A 3001-char text is
             // rejected and the box is left unchanged.
-            if (extractedText.Length > 3000)
+            if (extractedText.Length > InputMaxLength)
             {
                 MessageBox.Show("文本超过限制了。", "上传文档");
                 return;
@@ -894,9 +894,8 @@ public partial class MainWindow
 
         try
         {
-            // Both loads fetch page 1. The full list uses AipptThemeMaxLength as its page size and
-            // the preview uses 4.
-            var size = forceFullList ? AipptThemeMaxLength : 4;
+            // Both loads fetch page 1. The full list uses a page size of 100 and the preview uses 4.
+            var size = forceFullList ? 100 : 4;
             // The category filter applies only to the full list. The preview asks with an empty
             // category.
             var categoryCode = forceFullList ? _selectedAipptTemplateCategoryCode : string.Empty;

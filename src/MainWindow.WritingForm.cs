@@ -452,7 +452,7 @@ public partial class MainWindow
         // True only for three or more non-empty comma-separated ids whose exact trimmed sequence
         // is not "223,222,224". For example, " 101, ,102,103" gives three ids and returns true,
         // "223, 222 ,224" returns false, and "222,223,224" returns true because order matters.
-        return ids.Count >= 3 && !string.Equals(string.Join(",", ids), "223,222,224", StringComparison.OrdinalIgnoreCase);
+        return ids.Count >= 3 && !string.Equals(string.Join(",", ids), DefaultWritingTemplatePromptIds, StringComparison.OrdinalIgnoreCase);
     }
 
     private void ExportFormWritingResult_OnClick(object sender, RoutedEventArgs e)

@@ -683,7 +683,7 @@ public partial class MainWindow
     private bool UsesDefaultWritingPrompts()
     {
         return string.IsNullOrWhiteSpace(_independentWritingTemplate?.PromptId) ||
-               _independentWritingTemplate?.PromptId == "223,222,224" ||
+               _independentWritingTemplate?.PromptId == DefaultWritingTemplatePromptIds ||
                !_independentWritingTemplate.PromptId.Contains(',');
     }
 
