@@ -185,10 +185,7 @@ namespace welvatia
                 // previews. If any upload throws, SubmitAsync is never called.
                 foreach (var image in Images)
                 {
-                    string imageUrl =
-                        await complaintReportService.UploadImageAsync(image.LocalPath);
-
-                    imageUrls.Add(imageUrl);
+                    imageUrls.Add(await complaintReportService.UploadImageAsync(image.LocalPath));
                 }
 
                 await complaintReportService.SubmitAsync(

@@ -5,7 +5,6 @@ global using ComboBox = System.Windows.Controls.ComboBox;
 global using ContextMenu = System.Windows.Controls.ContextMenu;
 global using MenuItem = System.Windows.Controls.MenuItem;
 global using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-global using Padding = System.Windows.Thickness;
 global using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 global using TextBox = System.Windows.Controls.TextBox;
 global using UserControl = System.Windows.Controls.UserControl;

@@ -758,9 +758,8 @@ public partial class MainWindow : Window
             // The first category is marked selected, but the article list starts empty; articles
             // are filled only by LoadSampleArticlesAsync.
             _sampleCategories[0].IsSelected = true;
-            var firstArticles = Array.Empty<SampleArticleItem>();
             _sampleArticles.Clear();
-            _sampleArticles.AddRange(firstArticles);
+            _sampleArticles.AddRange(Array.Empty<SampleArticleItem>());
             RefreshSampleCategoryItems();
             SampleArticleItemsControl.ItemsSource = _sampleArticles;
         }

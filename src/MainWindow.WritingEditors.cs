@@ -401,14 +401,11 @@ public partial class MainWindow
             ShouldDeferStreamingUiWrite);
         try
         {
-            var cancellationToken = _imitationCancellationTokenSource.Token;
-            Action<string> appendText = imitationAppender.Append;
-
             await _gwWritingStreamService.StreamImitationAsync(
                 themeText!,
                 sourceText!,
-                appendText,
-                cancellationToken);
+                imitationAppender.Append,
+                _imitationCancellationTokenSource.Token);
 
             imitationAppender.Flush();
 

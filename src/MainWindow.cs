@@ -115,8 +115,7 @@ namespace welvatia
 
             try
             {
-                var pointTask = _userRightsService.GetUserRightAsync();
-                var result = await pointTask;
+                var result = await _userRightsService.GetUserRightAsync();
                 TotalPointsTextBlock.Text = $"{result.TotalPoints}积分";
                 MonthPointsTextBlock.Text = $"{result.MonthPoints}积分";
                 OilPointsTextBlock.Text = $"{result.OilPoints}积分";

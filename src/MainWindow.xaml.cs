@@ -803,8 +803,7 @@ public partial class MainWindow
             };
             foreach (string option in field.Options)
             {
-                Button button = CreateIndependentFieldOptionButton(field.Title, option);
-                optionButtons.Children.Add(button);
+                optionButtons.Children.Add(CreateIndependentFieldOptionButton(field.Title, option));
             }
 
             container.Children.Add(optionButtons);
