@@ -13,8 +13,6 @@ public static class AppEndpoints
         var images = new ConcurrentDictionary<string, byte[]>();
         var reports = new ConcurrentQueue<object>();
 
-        string Url(HttpRequest request, string path) => $"{request.Scheme}://{request.Host}{path}";
-
         app.MapPost("/api/app/version", (HttpRequest request) =>
         {
             var version = app.Configuration["Update:Version"];
@@ -23,7 +21,7 @@ public static class AppEndpoints
             {
                 versionText,
                 isForced = bool.TryParse(app.Configuration["Update:IsForced"], out var forced) && forced,
-                downloadUrl = Url(request, "/api/app/package/" + Uri.EscapeDataString(versionText))
+                downloadUrl = StubServer.Url(request, "api/app/package/" + Uri.EscapeDataString(versionText))
             });
         });
 
@@ -35,7 +33,7 @@ public static class AppEndpoints
         app.MapPost("/api/app/gray", () => StubServer.Ok(new { flags = new { } }));
 
         app.MapGet("/api/app/contact-qr.png", (HttpRequest request) =>
-            Results.Bytes(PngByteQRCodeHelper.GetQRCode(Url(request, "/contact"), QRCodeGenerator.ECCLevel.M, 8), "image/png"));
+            Results.Bytes(PngByteQRCodeHelper.GetQRCode(StubServer.Url(request, "contact"), QRCodeGenerator.ECCLevel.M, 8), "image/png"));
 
         app.MapPost("/api/feedback/image", async (HttpRequest request) =>
         {
@@ -49,7 +47,7 @@ public static class AppEndpoints
             await file.CopyToAsync(buffer);
             var fileId = Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName);
             images[fileId] = buffer.ToArray();
-            return StubServer.Ok(new { fileId, url = Url(request, "/api/feedback/image/" + fileId) });
+            return StubServer.Ok(new { fileId, url = StubServer.Url(request, "api/feedback/image/" + fileId) });
         });
 
         app.MapGet("/api/feedback/image/{fileId}", (string fileId) =>

@@ -50,9 +50,9 @@ public static class ContentEndpoints
                 type = "docx",
                 icon = string.Empty,
                 sample = template.Paragraphs.FirstOrDefault() ?? string.Empty,
-                downloadUrl = Url(request, "api/templates/download?name=" + Uri.EscapeDataString(template.Title)),
+                downloadUrl = StubServer.Url(request, "api/templates/download?name=" + Uri.EscapeDataString(template.Title)),
                 previewImages = Enumerable.Range(1, PreviewPageCount(template))
-                    .Select(page => Url(request, $"api/templates/preview?name={Uri.EscapeDataString(template.Title)}&page={page}"))
+                    .Select(page => StubServer.Url(request, $"api/templates/preview?name={Uri.EscapeDataString(template.Title)}&page={page}"))
             })
         }));
 
@@ -75,7 +75,7 @@ public static class ContentEndpoints
                     id = item.Id,
                     title = item.Title,
                     icon = string.Empty,
-                    downloadUrl = Url(request, $"api/materials/{item.Id}/download"),
+                    downloadUrl = StubServer.Url(request, $"api/materials/{item.Id}/download"),
                     previewFiles = item.Files.Select(file => file.Name)
                 })
             })
@@ -105,8 +105,6 @@ public static class ContentEndpoints
             return Results.File(stream.ToArray(), "application/zip", material.Title + ".zip");
         });
     }
-
-    private static string Url(HttpRequest request, string path) => $"{request.Scheme}://{request.Host}/{path}";
 
     private static IResult NotFound(string msg) => Results.Json(new { code = 404, msg }, StubServer.Json, statusCode: 404);
 

@@ -120,7 +120,7 @@ public static class ToolEndpoints
     {
         var fileId = Guid.NewGuid().ToString("N");
         Files[fileId] = (name, bytes);
-        return (fileId, $"{request.Scheme}://{request.Host}/api/files/{fileId}/{Uri.EscapeDataString(name)}");
+        return (fileId, StubServer.Url(request, $"api/files/{fileId}/{Uri.EscapeDataString(name)}"));
     }
 
     // An uploaded file by id; a media URL is known by its name only.
