@@ -431,11 +431,7 @@ namespace welvatia
             // search runs only when no exact match exists. Within either set, Step templates come
             // before other kinds, then the lowest Num wins. For example, a category "改写"
             // matches no title exactly but would still find a template titled "公文改写".
-            return _writingTemplates
-                      .Where(template => string.Equals(template.Title, category, StringComparison.OrdinalIgnoreCase))
-                      .OrderBy(template => template.Kind == WritingTemplateKind.Step ? 0 : 1)
-                      .ThenBy(template => template.Num)
-                      .FirstOrDefault()
+            return GetHomeWritingTemplate(category)
                    ?? _writingTemplates
                       .Where(template => template.Title.Contains(category, StringComparison.OrdinalIgnoreCase) ||
                                          category.Contains(template.Title, StringComparison.OrdinalIgnoreCase))

@@ -130,13 +130,8 @@ public partial class MainWindow
                && !_userCancelledSources.TryGetValue(source, out _);
     }
 
-    private static string GetEditorRichText(RichTextBox editor)
-    {
-        var range = new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd);
-        using var stream = new MemoryStream();
-        range.Save(stream, DataFormats.Xaml);
-        return Encoding.UTF8.GetString(stream.ToArray());
-    }
+    private static string GetEditorRichText(RichTextBox editor) =>
+        SaveRange(new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd), DataFormats.Xaml);
 
     private static bool TryApplyEditorRichText(RichTextBox editor, string? richText)
     {
